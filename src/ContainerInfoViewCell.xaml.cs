@@ -1,0 +1,18 @@
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Xaml;
+
+namespace WelveRio
+{
+    [XamlFilePath("CustomCells\\Job Screen View Cells\\ContainerInfoViewCell.xaml")]
+    public partial class ContainerInfoViewCell : ViewCell
+    {
+        /// <summary>
+        /// Builds the visual tree from the paired XAML; bindings resolve against the cell's
+        /// ContainerInfoCellViewModel.
+        /// </summary>
+        public ContainerInfoViewCell()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace WelveRio;
+
+public partial class LinehaulJobPage
+{
+}

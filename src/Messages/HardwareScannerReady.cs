@@ -1,0 +1,17 @@
+using CommunityToolkit.Mvvm.Messaging.Messages;
+using Database;
+
+namespace WelveRio.Messages;
+
+/// <summary>
+/// A plain class with no base type; ScannerType is set only at construction.
+/// </summary>
+public class HardwareScannerReady
+{
+    public HardwareScannerType ScannerType { get; }
+
+    public HardwareScannerReady(HardwareScannerType scannerType)
+    {
+        ScannerType = scannerType;
+    }
+}

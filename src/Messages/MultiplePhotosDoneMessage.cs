@@ -1,0 +1,6 @@
+namespace WelveRio.Messages;
+
+/// <summary>
+/// The path is stored as given, with no check or normalisation.
+/// </summary>
+internal record MultiplePhotosDoneMessage(string RelativePath);
