@@ -1,4 +1,3 @@
-using Obdero.ErpShared.RouteMovement;
 using WelveRio.ViewModels;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.Extensions.DependencyInjection;

@@ -6,7 +6,7 @@ using WelveRio.Messages;
 using WelveRio.Misc;
 using WelveRio.Resources;
 using WelveRio.Views;
-using JWA.DTO;
+using VELVATRO.DTO;
 using Microsoft.AppCenter.Crashes;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Core;
@@ -17,6 +17,7 @@ using WelveRio.MessageQueue;
 using Microsoft.Maui.Storage;
 using WelveRio.Views.BaseViews;
 using WelveRio.Interfaces;
+using JaixNavigationPage = WelveRio.Views.ObderoNavigationPage;
 namespace WelveRio;
 
 public partial class App : Application
@@ -384,7 +385,7 @@ public partial class App : Application
 	}
 
 
-	public static void ShowOdometerEntryPage(CollectVehicleOdometerPageViewModel.WorkflowType workflowType, int fleetId, bool setAsMainPage)
+	public static void ShowOdometerEntryPage(CollectVehicleOdometerPageViewModel.WorkflowType workflowType, int fleetId, bool setAsMainPage = false)
 	{
         CollectVehicleOdometerPage odometerEntryPage = new CollectVehicleOdometerPage(workflowType, fleetId);
 		ShowNextPage(odometerEntryPage, setAsMainPage);

@@ -1,4 +1,3 @@
-using Obdero.Contracts.Frontend;
 using WelveRio.ViewModels;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.Extensions.DependencyInjection;

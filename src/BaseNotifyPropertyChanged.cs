@@ -29,8 +29,8 @@ namespace WelveRio
         /// <param name="property"></param>
         /// <param name="value"></param>
         /// <param name="propertyName"></param>
-        /// <param name="relatedProperties"></param>
-        protected void SetProperty<T>(ref T property, T value, [CallerMemberName] string propertyName = null, params string[] relatedProperties)
+        /// <param name="changedProperties"></param>
+        protected void SetProperty<T>(ref T property, T value, [CallerMemberName] string propertyName = null, params string[] changedProperties)
         {
             // No event fires when both values are null or Equals reports them equal. Value types
             // go through object.Equals.
@@ -40,7 +40,7 @@ namespace WelveRio
             OnPropertyChanged(propertyName);
             // Related names are raised after the property itself, so dependent values such as
             // computed properties refresh in that order.
-            foreach (var relatedProperty in relatedProperties)
+            foreach (var relatedProperty in changedProperties)
                 OnPropertyChanged(relatedProperty);
         }
     }

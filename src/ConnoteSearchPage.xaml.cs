@@ -1,6 +1,5 @@
 using WelveRio.ViewModels;
 using WelveRio.Views;
-using WelveRio.Helpers;
 using WelveRio.Messages;
 
 namespace WelveRio;

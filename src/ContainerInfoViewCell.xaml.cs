@@ -3,7 +3,6 @@ using Microsoft.Maui.Controls.Xaml;
 
 namespace WelveRio
 {
-    [XamlFilePath("CustomCells\\Job Screen View Cells\\ContainerInfoViewCell.xaml")]
     public partial class ContainerInfoViewCell : ViewCell
     {
         /// <summary>

@@ -5,13 +5,11 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
-using Obdero.Client.Infrastructure;
 using Obdero.Contracts.Frontend.DriverCustomPhotoRequirements.GetDriverCustomPhotoRequirements;
 using Obdero.ErpShared.Enums.Freight.Manifest;
 using WelveRio.Messages;
 using WelveRio.MessageQueue;
 using WelveRio.ViewModels;
-using WelveRio.EmployeeLoginPage;
 using WelveRio.SQLiteEx;
 using WelveRio.UIClasses;
 using VELVATRO.DTO;
@@ -94,6 +92,51 @@ namespace WelveRio
         /// be regenerated based on remaining allocated jobs.
         /// </summary>
         private Dictionary<int, DeviceGeofence> _currentGeofences;
+
+        public Database(WelveRio.SQLiteEx.DataAccess dbUtils, IDevice device)
+        {
+            Instance = this;
+            _dbUtils = dbUtils;
+            _mauiDevice = device;
+
+            _appStarted = true;
+            _appStartedTime = DateTime.Now;
+
+            _deviceUnqiueId = device.Identifier;
+            _identifierType = device.IdentifierType;
+
+            // FleetSelect drivers use My PUD, Manifest drivers My Linehaul, Active drivers both.
+            _localJobAllocationTypes = new[] { JobAllocationType.FleetSelect, JobAllocationType.Active };
+            _linehaulJobAllocationTypes = new[] { JobAllocationType.Active, JobAllocationType.Manifest };
+
+            // With JobsRemainUntilComplete, uncompleted jobs of any earlier day remain, up to tomorrow's.
+            _fromDate = DateTime.MinValue;
+            _toDate = DateTime.Today.AddDays(1);
+
+            _customPhotoRequirements = new List<ICustomPhotoRequirement>();
+            _allocatedJobsList = new List<AllocatedJob>();
+            _unallocateJobsList = new List<AllocatedJob>();
+            _currentMessages = new DespatchMessagesList();
+            _insideFences = new Dictionary<int, DeviceGeofence>();
+            _currentGeofences = new Dictionary<int, DeviceGeofence>();
+            _debtorFutileReasons = new Dictionary<int, List<DBFutileReason>>();
+            SelectedJobs = new List<AllocatedJob>();
+            MemStore_Barcodes = new List<FSCons>();
+            MemStore_LPNs = new List<LPNCons>();
+            MemStore_DetailLineLPNs = new List<DTDetailLineLPN>();
+            MemStore_DLFP = new List<DetailLineFreightProduct>();
+            MemStore_ProductReadings = new List<DTProductReading>();
+            MemStore_SenderReceiverPalletBalances = new List<SenderReceiverPalletBalances>();
+
+            // The fields, not the properties: the BaseUrl setter clears the local cache on a change.
+            _baseURL = dbUtils.BaseURL;
+            _erpUrl = dbUtils.ErpURL;
+            _clientAuthToken = dbUtils.ClientSecret;
+            _apiVersion = dbUtils.ApiVersion ?? App.VersionZero;
+
+            // Scanner detection (MainActivity) runs only while the type is None.
+            ScannerType = HardwareScannerType.None;
+        }
 
         public bool AppStarted => _appStarted;
 
@@ -1188,7 +1231,7 @@ namespace WelveRio
             set => _dbUtils.UpdateFutileReasons(value, _loginResponse.EntityID, true);
         }
 
-        public List<DBFutileReason> GetDeliveryCodes(int? debtorId) => _dbUtils.GetDBDeliveryCodes(_loginResponse.EntityID, debtorId);
+        public List<DBFutileReason> GetDeliveryCodes(int? debtorId = null) => _dbUtils.GetDBDeliveryCodes(_loginResponse.EntityID, debtorId);
 
         public NotifyReasons NotifyReasons
         {
@@ -1397,6 +1440,7 @@ namespace WelveRio
         public enum HardwareScannerType
         {
             None = -1,
+            NotSet = None,
             ZXing = 0,
             Zebra = 1,
             Honeywell = 2,
@@ -1647,10 +1691,15 @@ namespace WelveRio
             _currentGeofences.Clear();
         }
 
-        public void AddBranchGeofences(BranchGeofences bgf, bool clearCurrent = false)
+        public void AddBranchGeofences(BranchGeofences bgf, bool areNewGeofences = false)
         {
             if (bgf != null)
             {
+                // A new set replaces the previous branch fences (those no job uses).
+                if (areNewGeofences)
+                    foreach (var old in _currentGeofences.Values.Where(g => g.AllocatedJobIds.Count == 0).ToList())
+                        RemoveDeviceGeofence(old);
+
                 // The timestamp and branch are recorded even when the list is empty. A GeofenceID
                 // already present keeps its existing instance. Branch fences get no job IDs from
                 // this method.

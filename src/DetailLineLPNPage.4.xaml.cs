@@ -1,6 +1,5 @@
 namespace WelveRio;
 
-using WelveRio.Mobile.Infrastructure;
 using WelveRio.ViewModels;
 using WelveRio.Resources;
 using WelveRio.Views;
@@ -8,10 +7,6 @@ using WelveRio.Views;
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class DetailLineLPNPage : ScanningPage
 {
-    public DetailLineLPNPage()
-    {
-    }
-
     /// <summary>
     /// Looks up a resource on the page first, then in the application resources, so a page-level
     /// key overrides an app-wide one; returns null when neither has it.
@@ -31,9 +26,8 @@ public partial class DetailLineLPNPage : ScanningPage
     /// </summary>
     private ViewCell CreateLpnCell()
     {
-        // Unboxing cast: throws if "fontSize" is missing (FindResource returns null) or is not
-        // stored as a double.
-        var fontSize = (double)FindResource("fontSize");
+        // "fontSize" is an OnPlatform<double> resource: take its value for the current platform.
+        var r = FindResource("fontSize"); var fontSize = r is OnPlatform<double> p ? (double)p : (double)r;
 
         var layout = new HorizontalStackLayout { Spacing = 5d };
 

@@ -1,11 +1,8 @@
 using VELVATRO.DTO;
-using Obdero.Client.Infrastructure;
-using Obdero.Contracts.Interfaces;
 using WelveRio.Messages;
 using WelveRio.ViewModels;
 using WelveRio.ViewModels.CellViewModels;
 using WelveRio.Views;
-using WelveRio.Views.Driver;
 using MvvmHelpers;
 using System.Diagnostics.CodeAnalysis;
 
@@ -20,6 +17,7 @@ public partial class DetailLineLPNPage : ScanningPage
     public DetailLineLPNPage()
     {
         InitializeComponent();
+        LpnList.ItemTemplate = new DataTemplate(CreateLpnCell);
         ScanResultHandler = HardwareScanningResultHandler;
     }
 

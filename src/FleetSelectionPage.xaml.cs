@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using WelveRio.Helpers;
 using WelveRio.Messages;
 using WelveRio.ViewModels;
 using VELVATRO.DTO;

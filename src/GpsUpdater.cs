@@ -48,7 +48,7 @@ namespace WelveRio
                 // Returns null without asking for a location when the GPS hardware is off.
                 if (_mauiDevice.IsGpsHardwareEnabled)
                 {
-                    Location dp = await GetCurrentLocationAsync().ConfigureAwait(false);
+                    Microsoft.Maui.Devices.Sensors.Location dp = await GetCurrentLocationAsync().ConfigureAwait(false);
                     position = CreateDtoPosition(dp);
                 }
             }
@@ -67,9 +67,9 @@ namespace WelveRio
             return position;
         }
 
-        private async Task<Location> GetCurrentLocationAsync()
+        private async Task<Microsoft.Maui.Devices.Sensors.Location> GetCurrentLocationAsync()
         {
-            Location position = null;
+            Microsoft.Maui.Devices.Sensors.Location position = null;
             try
             {
                 // Only the always-on location permission is accepted; any other status returns
@@ -112,7 +112,7 @@ namespace WelveRio
             return position;
         }
 
-        private GpsPosition CreateDtoPosition(Location p)
+        private GpsPosition CreateDtoPosition(Microsoft.Maui.Devices.Sensors.Location p)
         {
             GpsPosition r = null;
             if (p is not null)

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Android.Annotation;
 using Android.Content;
 
 using CommunityToolkit.Mvvm.Messaging;

@@ -14,12 +14,10 @@ using WelveRio.Interfaces;
 using WelveRio.Messages;
 using WelveRio.Misc;
 using WelveRio.Resources;
-using WelveRio.Services.Rest;
 using WelveRio.UIClasses;
 using WelveRio.ViewModels;
 using WelveRio.Views;
 using VELVATRO.DTO;
-using VELVATRO.DTO.Despatch;
 using VELVATRO.DTO.WelveRio;
 using VELVATRO.DTO.SmartSCAN.Freight;
 using Microsoft.AppCenter.Crashes;
@@ -39,7 +37,8 @@ namespace WelveRio
         {
             Denied = -1,
             Unknown = 0,
-            Granted = 1
+            Granted = 1,
+            ShowPermissionsPage = 2
         }
 
         private enum LoginProcessPages
@@ -409,6 +408,8 @@ namespace WelveRio
 
             return ret;
         }
+
+        public static void ShowToast(string message) => CommunityToolkit.Maui.Alerts.Toast.Make(message).Show();
 
         public static bool ShowDriverLoginChecklistPage(DriverCheckListViewModel.WorkflowType workflowType, int fleetGroupId, int manifestOrRunsheetId, bool setAsMainPage, bool addToQueue)
         {
@@ -785,7 +786,7 @@ namespace WelveRio
             {
                 var message = RestService.GeneratePUDMessageBody();
                 var rest    = RestService.Instance;
-                var success = DeviceInfo.Platform == DevicePlatform.iOS
+                var success = DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.iOS
                     ? await rest.UpdateApnsTokenAsync(Database.Instance.PushToken).ConfigureAwait(false)
                     : await rest.UpdateGcmTokenAsync(Database.Instance.PushToken).ConfigureAwait(false);
 
@@ -803,7 +804,7 @@ namespace WelveRio
 
         private static void CheckAndroidBatteryOptimisation()
         {
-            if (DeviceInfo.Platform != DevicePlatform.Android)
+            if (DeviceInfo.Platform != Microsoft.Maui.Devices.DevicePlatform.Android)
             {
                 return;
             }
@@ -817,7 +818,7 @@ namespace WelveRio
 
         internal static async Task CheckGooglePlayServices()
         {
-            if (DeviceInfo.Platform == DevicePlatform.Android)
+            if (DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.Android)
             {
                 var device = App.ServiceProvider.GetRequiredService<IDevice>();
                 var issue = device.CheckPlayServicesAvailable;
@@ -1389,7 +1390,7 @@ namespace WelveRio
         /// </summary>
         /// <param name="consignmentId">The consignment ID of the selected job. Cannot be selected job's ID if selected job is RTD (ID = -1)</param>
         /// <returns>True if success</returns>
-        public static async Task<bool> CaptureJobPhotoAsync(int consignmentId, bool podImage)
+        public static async Task<bool> CaptureJobPhotoAsync(int consignmentId, bool podImage = false)
         {
             // Empty string means no photo or a failed capture; the user is alerted in both cases.
             var encodedImage = await CapturePhotoAsync();

@@ -159,9 +159,9 @@ public partial class JobActionMenuPage : ContentPage
                     RemoveMenuFromStack();
                     break;
                 case SCAN_BARCODE_TEXT:
-                    // This is the only action that resolves its page from the service provider,
-                    // which is set only by the constructor that takes an IServiceProvider.
-                    await App.NavigationPushAsync(_serviceProvider.GetRequiredService<ScanBarcodePage>());
+                    // This is the only action that resolves its page from the service provider; the
+                    // multi-select constructor has none, so the app's provider is used.
+                    await App.NavigationPushAsync((_serviceProvider ?? App.ServiceProvider).GetRequiredService<ScanBarcodePage>());
                     RemoveMenuFromStack();
                     break;
                 case APPLY_LPN_TEXT:

@@ -23,7 +23,7 @@ public partial class JobGroupingPage
         {
             ToolbarItem jobActionToolBarItem = new ToolbarItem("", "", async () => { await ActionToolBarItemClick(); })
             {
-                IconImageSource = HelperFunctions.GenerateFontImageByGlyph("\uF1BF", null, nameof(AppResources.IconFont))
+                IconImageSource = HelperFunctions.GenerateFontImageByGlyph("\uF1BF", null, "IconFont")
             };
 
             ToolbarItems.Add(jobActionToolBarItem);

@@ -282,13 +282,13 @@ public partial class JobNumberViewCell : ViewCell
 
 	/// <summary>
 	/// Returns default when there is no current Application or the key is absent, so a missing
-	/// colour or font yields null or an empty colour instead of throwing; a value of another type
-	/// still throws on the cast.
+	/// colour or font yields null or an empty colour instead of throwing; an OnPlatform<T> gives its
+	/// value for the current platform; a value of another type still throws on the cast.
 	/// </summary>
 	private static T GetResource<T>(string key)
 	{
 		if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out var value))
-			return (T)value;
+			return value is OnPlatform<T> p ? p : (T)value;
 		return default;
 	}
 }

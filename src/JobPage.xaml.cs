@@ -1,6 +1,6 @@
 using WelveRio.ViewModels;
 using WelveRio.ViewModels.CellViewModels;
-using JWA.DTO;
+using VELVATRO.DTO;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,5 +1,3 @@
-using Obdero.ErpShared.Enums;
-using Obdero.WebAPI.DTO.Enums;
 using WelveRio.UIClasses;
 using System.Collections.Generic;
 
@@ -298,15 +296,16 @@ public partial class JobViewCell : ContentView
 
     /// <summary>
     /// Looks in this view's own Resources first, then the application's; throws if neither has the
-    /// key, and the cast throws if the stored value is not a T.
+    /// key; an OnPlatform<T> gives its value for the current platform, and the cast throws if the
+    /// stored value is not a T.
     /// </summary>
     private T GetResource<T>(string key)
     {
         if (Resources.TryGetValue(key, out object value))
-            return (T)value;
+            return value is OnPlatform<T> p ? p : (T)value;
         // Application.Current can be null, so it is checked before reading its resources.
         if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
-            return (T)value;
+            return value is OnPlatform<T> q ? q : (T)value;
         throw new KeyNotFoundException($"Resource '{key}' not found.");
     }
 }

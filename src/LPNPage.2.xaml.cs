@@ -12,7 +12,6 @@ using System.Collections.ObjectModel;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using VELVATRO.DTO.WelveRio;
-using VELVATRO.DTO.SmartSCAN.Output;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 
 namespace WelveRio;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.OS;
-using Firebase;
 using Firebase.Messaging;
 using WelveRio.MessageQueue;
 using WelveRio.Misc;

@@ -3,26 +3,22 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Provider;
-using Android.Views.InputMethods;
 using Android.Graphics;
 using AndroidX.Core.App;
 using Android.Locations;
 using Android.Net;
 using Android.Telephony;
-using AndroidX.Core.Content;
 using Application = Android.App.Application;
 using Microsoft.AppCenter.Crashes;
 using Environment = System.Environment;
 using Microsoft.Maui.Graphics;
-using CommunityToolkit.Maui.Core.Primitives;
 using static WelveRio.HelperFunctions;
 
-using JWA.DTO;
+using VELVATRO.DTO;
 using Android.Media;
 using System.Linq;
 using static WelveRio.Database;
 using Android.Gms.Common;
-using Android.OS.Storage;
 
 [assembly: Microsoft.Maui.Controls.Dependency(typeof(WelveRio.MauiDevice))]
 [assembly: Microsoft.Maui.Controls.Dependency(typeof(WelveRio.HardwareScanner))]

@@ -1,21 +1,13 @@
 using WelveRio.Resources;
 using WelveRio.ViewModels;
 using Microsoft.Maui.Layouts;
-using static WelveRio.Resources.ControlHelpers;
 
 namespace WelveRio;
 
 public partial class MyLinehaulPage : ContentPage
 {
-    /// <summary>
-    /// Takes the view model by injection; it becomes the binding context after the view tree is
-    /// built, so all string-path bindings resolve against it.
-    /// </summary>
-    public MyLinehaulPage(MyLinehaulViewModel myLinehaulViewModel)
-    {
-        InitializeComponent();
-        BindingContext = myLinehaulViewModel;
-    }
+    private CollectionView LinehaulJobsView;
+    private object LoadLinehaulJobTemplate() => new JobSummaryTemplate { root = this }.LoadDataTemplate();
 
     private void InitializeComponent()
     {

@@ -10,6 +10,7 @@ public partial class MyLinehaulPage
 {
     private sealed partial class JobSummaryTemplate
     {
+        internal MyLinehaulPage root;
         /// <summary>
         /// Builds one job entry: an uppercase title row above a swipeable six-row, four-column
         /// detail grid, with every value bound to the item's binding context.
@@ -157,11 +158,11 @@ public partial class MyLinehaulPage
             item.SetBinding(SwipeItem.IsVisibleProperty, visiblePath);
             // Swipe items bind to the data item, so SwipeCommand is taken from the nearest
             // ancestor context of type MyLinehaulViewModel.
-            item.SetBinding(MenuItem.CommandProperty, new Binding("SwipeCommand",
+            item.SetBinding(SwipeItem.CommandProperty, new Binding("SwipeCommand",
                 source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(MyLinehaulViewModel))));
             // The parameter is read from the item (SwipeCommenceTripAction or SwipeArriveAction),
             // which tells the shared SwipeCommand which action to take.
-            item.SetBinding(MenuItem.CommandParameterProperty, parameterPath);
+            item.SetBinding(SwipeItem.CommandParameterProperty, parameterPath);
             return item;
         }
 

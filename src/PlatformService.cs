@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using AndroidApplication = Android.App.Application;
-using AndroidX.Core.Content;
 using WelveRio.Messages;
 using WelveRio.Services;
 using static WelveRio.HelperFunctions;
@@ -45,14 +44,15 @@ public class PlatformService : IServices
 			{
 				// it's not possible to request the new optional 'allways' permission so just send the user straight to the app settings screen
 				AppInfo.ShowSettingsUI();
+				permissionStatus = CheckPermissionsStatusResult.ShowPermissionsPage;
 			}
 			else
 			{
 				var permissionGranted = false;
 
 				// Keeps asking until the permission is granted or the user cancels. The result is
-				// Granted or Denied accordingly. On Android 11 and later it stays Unknown because
-				// only the settings screen is opened.
+				// Granted or Denied accordingly. On Android 11 and later only the settings screen is
+				// opened and the result is ShowPermissionsPage.
 				while (!permissionGranted)
 				{
 					var status = await Microsoft.Maui.ApplicationModel.Permissions.RequestAsync<Microsoft.Maui.ApplicationModel.Permissions.LocationAlways>();

@@ -923,7 +923,7 @@ namespace WelveRio
             MessageQueue.RestMessageQueue.Instance.Enqueue(msg);
         }
 
-        public static void EnqueueUnallocatedAcknowledgedMessage(PUDMessageInfo pudMsg, int consignmentID, int allocationID, bool autoUnallocation)
+        public static void EnqueueUnallocatedAcknowledgedMessage(PUDMessageInfo pudMsg, int consignmentID, int allocationID, bool autoUnallocation = false)
         {
             // The auto-unallocation flag is written as lowercase "true" or "false" for the query
             // string.

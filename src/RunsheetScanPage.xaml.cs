@@ -1,10 +1,5 @@
 using CommunityToolkit.Maui.Views;
-using Obdero.WebAPI.DTO;
-using WelveRio.Exceptions;
-using WelveRio.Locator;
 using WelveRio.Messages;
-using WelveRio.Models;
-using WelveRio.Resources.Values;
 using WelveRio.ViewModels;
 using WelveRio.Views;
 using Plugin.LocalNotification;

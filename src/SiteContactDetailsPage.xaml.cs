@@ -5,7 +5,7 @@ namespace WelveRio;
 
 public partial class SiteContactDetailsPage : ContentPage
 {
-	public SiteContactDetailsPage(JWA.DTO.JobSenderReceiver senderReceiver)
+	public SiteContactDetailsPage(VELVATRO.DTO.JobSenderReceiver senderReceiver)
 	{
 		InitializeComponent();
         BindingContext = new SiteContactDetailsViewModel(senderReceiver);

@@ -1,7 +1,7 @@
 using Android.Content;
 using CommunityToolkit.Mvvm.Messaging;
 using Honeywell.AIDC.CrossPlatform;
-using WelveRio.Database;
+using static WelveRio.Database;
 using WelveRio.Messages;
 using Microsoft.AppCenter.Crashes;
 

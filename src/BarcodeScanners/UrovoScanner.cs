@@ -1,7 +1,7 @@
 using Android.Content;
 using Android.Device;
 using CommunityToolkit.Mvvm.Messaging;
-using Database;
+using static WelveRio.Database;
 using WelveRio.Messages;
 using Microsoft.AppCenter.Crashes;
 using System;

@@ -1,7 +1,7 @@
 using Android.App;
 using Android.Content;
 using CommunityToolkit.Mvvm.Messaging;
-using Database;
+using static WelveRio.Database;
 using WelveRio.Messages;
 using System;
 using System.Linq;
@@ -28,7 +28,7 @@ namespace WelveRio.BarcodeScanners
         public ZebraScanner()
         {
             // Only the request status is kept here. The manager itself arrives later in OnOpened.
-            _emdkResult = EMDKManager.GetEMDKManager(Application.Context, this);
+            _emdkResult = EMDKManager.GetEMDKManager(Android.App.Application.Context, this);
         }
 
         public void OnClosed()

@@ -47,9 +47,15 @@ namespace WelveRio.MessageQueue
 
         private RestMessage() { }
 
-        public static RestMessage CreateMessage(string topic, long objectId, object body, bool persist, bool sendToErpApi, HttpMethod httpMethod, string authToken)
+        public static RestMessage CreateMessage(string topic, long objectId, object body, bool persist, bool isInternal, HttpMethod method, string authToken)
         {
-            return CreateMessage(topic, objectId, body, persist, false, sendToErpApi, httpMethod, authToken);
+            return CreateMessage(topic, objectId, body, persist, false, isInternal, method, authToken);
+        }
+
+        // isInternal: send to the ERP API; isTrackingPing is not used.
+        public static RestMessage CreateMessage(string topic, long objectId, string authToken, object body, bool persist, bool isInternal, bool isTrackingPing)
+        {
+            return CreateMessage(topic, objectId, body, persist, fromStored: false, sendToErpApi: isInternal, httpMethod: null, authToken);
         }
 
         public static RestMessage CreateMessage(string topic, long objectId, string authToken, object body = null, bool persist = true, bool fromStored = false, bool sendToErpApi = false, string httpMethodName = null)

@@ -1,4 +1,4 @@
-using Database;
+using static WelveRio.Database;
 
 namespace WelveRio.Messages;
 /// <summary>

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using Database;
+using static WelveRio.Database;
 
 namespace WelveRio.Messages;
 

@@ -1,4 +1,4 @@
-using JWA.DTO;
+using VELVATRO.DTO;
 
 namespace WelveRio.Messages;
 

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using JWA.DTO;
-using JWA.DTO.WelveRio;
+using VELVATRO.DTO;
+using VELVATRO.DTO.WelveRio;
 
 namespace WelveRio.Misc
 {

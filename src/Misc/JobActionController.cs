@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using BarcodeScanning;
 using CommunityToolkit.Mvvm.Messaging;
 using WelveRio.Messages;
-using WelveRio.Package.BarcodeReader;
 using WelveRio.SQLiteEx;
 using WelveRio.UIClasses;
 using WelveRio.Views;

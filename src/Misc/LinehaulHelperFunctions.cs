@@ -249,7 +249,7 @@ internal static class LinehaulHelperFunctions
                     // licence or the prompt setting.
                     if (database.LoggedInDriverID > 0 && _linehaulJob.FleetId.HasValue && (database.IsWorkshopLicensed || database.PromptForOdometerLinehaulFleet))
                     {
-                        App.ShowOdometerEntryPage(CollectVehicleOdometerPageViewModel.WorkflowType.EntryLinehaulFleetOnlineOrQueue, _linehaulJob.FleetId.Value);
+                        App.ShowOdometerEntryPage(CollectVehicleOdometerPageViewModel.WorkflowType.LinehaulManifest, _linehaulJob.FleetId.Value);
                         exitWhile = true;
                     }
                     break;
@@ -257,14 +257,14 @@ internal static class LinehaulHelperFunctions
                     if (_linehaulJob.FleetId.HasValue && _linehaulJob.FleetGroupId.HasValue)
                     {
                         //Make sure we have latest checklist items/acceptance statements
-                        await HelperFunctions.GetUpdatedDriverChecklistItemsAsync(DriverCheckListViewModel.WorkflowType.EntryLinehaulOnline, _linehaulJob.FleetId.Value, _linehaulJob.FleetGroupId.Value);
+                        await HelperFunctions.GetUpdatedDriverChecklistItemsAsync(DriverCheckListViewModel.WorkflowType.LinehaulManifest, _linehaulJob.FleetId.Value, _linehaulJob.FleetGroupId.Value);
                         if (database.DriverAcceptanceStatementsNeedUpdating)
                             await HelperFunctions.UpdateDriverAcceptanceStatementsAsync();
 
                         if (ShowDriverLoginCheckList(_linehaulJob.FleetGroupId.Value))
                         {
                             // If no page was shown, the loop carries on to the next step.
-                            exitWhile = HelperFunctions.ShowDriverLoginChecklistPage(DriverCheckListViewModel.WorkflowType.EntryLinehaulOnline, _linehaulJob.FleetGroupId.Value, _linehaulJob.ManifestId, shouldHideBackButton: false, ignoreCanShowLogoffChecklist: false);
+                            exitWhile = HelperFunctions.ShowDriverLoginChecklistPage(DriverCheckListViewModel.WorkflowType.LinehaulManifest, _linehaulJob.FleetGroupId.Value, _linehaulJob.ManifestId, setAsMainPage: false, addToQueue: false);
                         }
                     }
                     break;
@@ -278,7 +278,7 @@ internal static class LinehaulHelperFunctions
                         if (await App.Current.MainPage.DisplayAlert("Workshop Issues",
                             "Are there any maintenance issues that you would like to report?", "Report", "No"))
                         {
-                            App.ShowIssueReportingPage(ReportIssuePageViewModel.WorkflowType.EntryLinehaulOnline, _linehaulJob.FleetId.Value, _linehaulJob.PrimeMover);
+                            App.ShowIssueReportingPage(ReportIssuePageViewModel.WorkflowType.CommenceLinehaulTrip, _linehaulJob.FleetId.Value, _linehaulJob.PrimeMover);
                             exitWhile = true;
                         }
                     }

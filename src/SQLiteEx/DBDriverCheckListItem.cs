@@ -1,8 +1,5 @@
 #nullable enable
 using WelveRio.SQLiteEx;
-using VELVATRO.Contracts;
-using VELVATRO.Contracts.Database;
-using VELVATRO.Contracts.DTO;
 using VELVATRO.DTO;
 using SQLite;
 

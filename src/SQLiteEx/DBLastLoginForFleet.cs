@@ -1,7 +1,4 @@
 using WelveRio.SQLiteEx;
-using VELVATRO.Contracts;
-using VELVATRO.Contracts.Database;
-using VELVATRO.Contracts.DTO;
 using VELVATRO.DTO;
 using SQLite;
 

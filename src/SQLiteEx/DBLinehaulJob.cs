@@ -1,8 +1,5 @@
 using WelveRio.SQLiteEx;
-using VELVATRO.Contracts;
-using VELVATRO.Contracts.Database;
 using SQLite;
-using Obdero.ErpShared.Enums.Freight.Linehaul;
 using Obdero.ErpShared.Enums.Freight.Manifest;
 using Obdero.ErpShared.Enums.Freight.Subcontractor;
 

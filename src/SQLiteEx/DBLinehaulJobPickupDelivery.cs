@@ -1,6 +1,4 @@
 using WelveRio.SQLiteEx;
-using VELVATRO.Contracts;
-using VELVATRO.Contracts.Database;
 using SQLite;
 using Obdero.ErpShared.Enums.Freight.Manifest;
 

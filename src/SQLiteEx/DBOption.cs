@@ -1,9 +1,6 @@
 #nullable enable
-using WelveRio.Database;
+using static WelveRio.Database;
 using WelveRio.SQLiteEx;
-using VELVATRO.Contracts;
-using VELVATRO.Contracts.Database;
-using VELVATRO.Contracts.DTO;
 using VELVATRO.DTO;
 using SQLite;
 

@@ -4,10 +4,7 @@ using Obdero.ErpShared.Enums.Freight.Manifest;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.Maui.Storage;
 using SQLite;
-using static VELVATRO.DTO.AuthenticationData;
-using static VELVATRO.DTO.LinehaulJobs;
 using WelveRio.MessageQueue;
-using static Obdero.ErpShared.Enums.PackageTrack.PackageTrackFunction;
 
 namespace WelveRio.SQLiteEx;
 

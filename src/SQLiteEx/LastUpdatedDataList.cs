@@ -1,18 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Xml.Serialization;
-using WelveRio.WebApiClient;
-using WelveRio.BelsatixSyncService.ResponseDtos;
-using WelveRio.DataAccess.Messages;
 using WelveRio.Messages;
-using WelveRio.Models;
-using WelveRio.SQLiteEx.DataAccessObjects;
-using WelveRio.SQLiteEx.DataAccessObjects.JobsEx;
-using WelveRio.SQLiteEx.ModelsEx;
-using WelveRio.SQLiteEx.ModelsEx.JobsEx;
-using Obdero.WebAPI.DTO;
-using WelveRio.SQLiteEx.GeoCoordinateSynchronisorEx;
-using WelveRio.Common;
-using WelveRio.Common.Communication;
 
 namespace WelveRio.SQLiteEx;
 

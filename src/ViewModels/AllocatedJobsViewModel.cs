@@ -1,6 +1,5 @@
 using VELVATRO.DTO;
 using WelveRio.UIClasses;
-using WelveRio.Converters;
 
 namespace WelveRio.ViewModels
 {

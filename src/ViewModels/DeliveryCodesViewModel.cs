@@ -4,7 +4,6 @@ using System.Windows.Input;
 
 using CommunityToolkit.Mvvm.Input;
 
-using Obdero.ErpShared.Misc;
 
 using WelveRio.Misc;
 using WelveRio.SQLiteEx;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Honeywell.AIDC.CrossPlatform;
 using WelveRio.UIClasses;
-using Obdero.WebAPI.DTO;
 using VELVATRO.DTO;
 using VELVATRO.DTO.WelveRio;
 using Microsoft.Maui.Graphics;

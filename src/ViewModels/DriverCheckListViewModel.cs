@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using WelveRio.Resources;
 using System.Windows.Input;
-using WelveRio.Enums;
 using Obdero.Client.Infrastructure.Services.Api.Runsheets.DTClasses;
 using System;
 using System.Linq;

@@ -1,5 +1,4 @@
 using Obdero.Client.Infrastructure.Services.Api.Runsheets.DTClasses;
-using WelveRio.Platforms.Android.Misc;
 using Microsoft.AppCenter.Crashes;
 using System.Windows.Input;
 using System.Net;

@@ -1,8 +1,5 @@
-using Obdero.ErpShared.Enums;
 using Obdero.Client.Infrastructure.Services.Api.Runsheets.DTClasses;
-using WelveRio.Enums;
 using System;
-using WelveRio.Platforms.Android.Surveys.Pages;
 using System.Collections.Generic;
 using WelveRio.Interfaces;
 using System.ComponentModel;

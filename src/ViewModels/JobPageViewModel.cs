@@ -249,7 +249,7 @@ namespace WelveRio.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    Crashes.TrackError(ex, HelperFunctions.CrashesExtra(nameof(JobActionViewModel) + "." + nameof(ActionCommand)));
+                    Crashes.TrackError(ex, HelperFunctions.CrashesExtra("JobActionViewModel" + "." + nameof(ActionCommand)));
                 }
             }));
         private ICommand _actionCommand;
@@ -369,7 +369,7 @@ namespace WelveRio.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    Crashes.TrackError(ex, HelperFunctions.CrashesExtra(nameof(JobActionViewModel) + "." + nameof(NotifyCommand)));
+                    Crashes.TrackError(ex, HelperFunctions.CrashesExtra("JobActionViewModel" + "." + nameof(NotifyCommand)));
                 }
             }));
         private ICommand _notifyCommand;
@@ -382,7 +382,7 @@ namespace WelveRio.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    Crashes.TrackError(ex, HelperFunctions.CrashesExtra(nameof(JobActionViewModel) + "." + nameof(MessageCommand)));
+                    Crashes.TrackError(ex, HelperFunctions.CrashesExtra("JobActionViewModel" + "." + nameof(MessageCommand)));
                 }
             }));
         private ICommand _messageCommand;

@@ -2,7 +2,6 @@ using Command = Microsoft.Maui.Controls.Command;
 using System;
 using System.ComponentModel;
 using System.Windows.Input;
-using CommunityToolkit.Maui.Core.Primitives;
 using WelveRio.UIClasses;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
@@ -19,7 +18,7 @@ namespace WelveRio.ViewModels
         /// <summary>
         /// Evaluated once per process, as are the column widths that depend on it.
         /// </summary>
-        private static readonly bool _isAndroid = DeviceInfo.Platform == DevicePlatform.Android;
+        private static readonly bool _isAndroid = DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.Android;
         /// <summary>
         /// One static collection is shared by every instance and every page bound to it, so
         /// changing it affects them all. The star widths are relative weights: the Android weights

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Obdero.WebAPI.DTO;
 using MvvmHelpers;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.Maui.Controls;
@@ -179,7 +178,7 @@ public class MultiJobAcknowledgeViewModel : BaseViewModel
             // Only the combined path sets a runsheet; on every other path it stays 0.
             if(HelperFunctions.CheckAndUpdateCurrentRunsheetId(runsheetId))
             {
-                HelperFunctions.ShowDriverLoginChecklistPage(DriverCheckListViewModel.WorkflowType.PudRunsheet,db.LoggedInFleetGroupId,runsheetId);
+                HelperFunctions.ShowDriverLoginChecklistPage(DriverCheckListViewModel.WorkflowType.PudRunsheet,db.LoggedInFleetGroupId,runsheetId, setAsMainPage: false, addToQueue: true);
 
             }
         }

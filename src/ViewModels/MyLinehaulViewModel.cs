@@ -24,7 +24,7 @@ public class MyLinehaulViewModel : BaseViewModel, IMessageListener, IViewModelHa
 
     private const string _PAGE_TITLE = "My Linehaul";
 
-    private readonly bool                         _isAndroid = DeviceInfo.Platform == DevicePlatform.Android;
+    private readonly bool                         _isAndroid = DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.Android;
     private readonly ILinehaulManifestService     _linehaulManifestApiService;
     
     private ICommand _refreshCommand;

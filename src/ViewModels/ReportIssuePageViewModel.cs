@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using WelveRio.ViewModels.CellViewModels;
-using JWA.DTO;
+using VELVATRO.DTO;
 using Microsoft.Extensions.DependencyInjection;
 using WelveRio.Misc;
 using System.Windows.Input;

@@ -1,12 +1,6 @@
 namespace WelveRio.Views;
 using WelveRio.Messages;
 
-public interface IScanningPage
-{
-	bool OnlyScanQRCodes { get; }
-	Action<HardwareScanningResult> ScanResultHandler { get; }
-}
-
 public abstract class ScanningPage : ContentPage, IScanningPage
 {
 	public bool OnlyScanQRCodes { get; init; }

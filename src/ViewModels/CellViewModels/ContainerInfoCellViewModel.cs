@@ -32,5 +32,6 @@ namespace WelveRio.ViewModels.CellViewModels
         /// </summary>
         public bool ShowDoors => ContainerInfo?.DoorOrientation != null;
         public bool ShowPin => !string.IsNullOrWhiteSpace(ContainerInfo?.GatePIN);
+        public bool ShowTemperature => ContainerInfo?.Temperature > 0;
     }
 }

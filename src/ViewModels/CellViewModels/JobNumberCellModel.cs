@@ -72,12 +72,12 @@ public class JobNumberCellModel : IJobCell
 
         // A null time or DateTime.MinValue counts as unset. DeliveryRequested then stays null,
         // which hides its row through IsDeliveryRequestedVisible.
-        if (job.DeliveryReqTime is not null and > DateTime.MinValue)
+        if (job.DeliveryReqTime > DateTime.MinValue)
             DeliveryRequested = job.DeliveryReqTime.Value.ToString("ddd HH:mm");
 
         // The same unset rule as the delivery time. Unlike the other times, this one uses the
         // current culture's default format.
-        if (job.RunsheetTime is not null and > DateTime.MinValue)
+        if (job.RunsheetTime > DateTime.MinValue)
             RunsheetTime = job.RunsheetTime.Value.ToString();
 
         // A window of zero or less leaves WindowHours null, so HasWindow is false.

@@ -96,7 +96,7 @@ public class SenderReceiverCellModel : BaseNotifyPropertyChanged, IJobCell
             }
         }
 
-        NameFontSize = DeviceInfo.Platform == DevicePlatform.Android ? 20 : 18;
+        NameFontSize = DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.Android ? 20 : 18;
         // The tomorrow colour takes priority over the completed styling, so a completed stop for
         // tomorrow keeps normal size and the tomorrow colour.
         if (boolIsForTomorrow)
@@ -117,7 +117,7 @@ public class SenderReceiverCellModel : BaseNotifyPropertyChanged, IJobCell
     public void SetTextAsCompleted()
     {
         TextColour = _COMPLETED_COLOUR;
-        NameFontSize = DeviceInfo.Platform == DevicePlatform.Android ? 16 : 14;
+        NameFontSize = DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.Android ? 16 : 14;
     }
 
     public void SetTextForTomorrow()

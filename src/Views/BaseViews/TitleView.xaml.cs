@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using WelveRio.Entities;
 using WelveRio.Messages;
 
 using WelveRio.Interfaces;
