@@ -61,6 +61,7 @@ namespace WelveRio
                     string fences = string.Join(",", validGeofences.Select(f => f.Name));
                     // These are the fences whose area contains the current position.
                     var enclosingFences = EnclosingFences(validGeofences);
+                    CheckGeofenceEvents(enclosingFences, dgfs);
                     validGeofences.Clear();
                     validGeofences = null;
                     enclosingFences.Clear();
@@ -147,24 +148,23 @@ namespace WelveRio
         private bool CheckExitEvents()
         {
             var ret = false;
-            // InsideGeofences() is read again on each access, so Count reflects removals made
-            // inside the loop.
-            for (var i = 0; i < _db.InsideGeofences().Count; i++)
+            // InsideGeofences() returns a copy, so a fence is taken out through RemoveInsideGeofence.
+            foreach (var fence in _db.InsideGeofences())
             {
-                if (!_db.InsideGeofences()[i].FenceInUse)
-                    if (!_db.InsideGeofences()[i].PositionWithinFence(_position))
+                if (!fence.FenceInUse)
+                    if (!fence.PositionWithinFence(_position))
                     {
-                        _db.InsideGeofences().Remove(_db.InsideGeofences()[i]);
+                        _db.RemoveInsideGeofence(fence);
                         var pudMessageInfo = RestService.GeneratePUDMessageBody(_loggedInFleetId, _loggedInDriverId, -1);
                         pudMessageInfo.GpsPos = _position;
                         var messageItem =
-                            RestService.CreateExitedGeofenceMessage(pudMessageInfo, _db.InsideGeofences()[i].GeofenceID);
+                            RestService.CreateExitedGeofenceMessage(pudMessageInfo, fence.GeofenceID);
                         RestMessageQueue.Instance.Enqueue(messageItem);
 
                         ret = true;
                     }
 
-                _db.InsideGeofences()[i].FenceInUse = false;
+                fence.FenceInUse = false;
             }
 
             return ret;
