@@ -26,7 +26,7 @@ public partial class MyLinehaulPage
             {
                 TextTransform = TextTransform.Uppercase,
                 FontAttributes = FontAttributes.Bold,
-                FontSize = (double)FindResource("LargeFontSize"),
+                FontSize = (OnPlatform<double>)FindResource("LargeFontSize"),
                 Margin = new Thickness(0, 5, 0, 0),
             };
             Grid.SetRow(titleLabel, 0);

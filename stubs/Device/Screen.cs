@@ -366,8 +366,8 @@ sealed class Screen
 				list.NotifyRowTapped(row.Index, (Cell)row.View);
 				break;
 			case SelectableItemsView items:
-				if (row.View is View view && HasTap(view))
-					TapGesture(view);
+				if (row.View is View view && RowBody(view) is View body)
+					TapGesture(body);
 				else if (items.SelectionMode == SelectionMode.Multiple)
 				{
 					if (!items.SelectedItems.Remove(row.Item))
@@ -381,6 +381,10 @@ sealed class Screen
 				break;
 		}
 	}
+
+	// The part of a row a touch on its body reaches: the row itself or a container inside it that takes taps.
+	static View RowBody(View view) => HasTap(view) ? view
+		: ((IVisualTreeElement)view).GetVisualChildren().OfType<View>().Where(v => v is Layout or ContentView or SwipeView).Select(RowBody).FirstOrDefault(v => v != null);
 
 	public void Type(object target, string text)
 	{
