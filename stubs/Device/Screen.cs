@@ -366,8 +366,8 @@ sealed class Screen
 				list.NotifyRowTapped(row.Index, (Cell)row.View);
 				break;
 			case SelectableItemsView items:
-				if (row.View is View view && RowBody(view) is View body)
-					TapGesture(body);
+				if (row.View is View view && HasTap(view))
+					TapGesture(view);
 				else if (items.SelectionMode == SelectionMode.Multiple)
 				{
 					if (!items.SelectedItems.Remove(row.Item))
@@ -375,6 +375,8 @@ sealed class Screen
 				}
 				else if (items.SelectionMode == SelectionMode.Single)
 					items.SelectedItem = row.Item;
+				else if (row.View is View content && RowBody(content) is View body)
+					TapGesture(body);
 				break;
 			case ItemsView when row.View is View content:
 				TapGesture(content);
@@ -382,7 +384,7 @@ sealed class Screen
 		}
 	}
 
-	// The part of a row a touch on its body reaches: the row itself or a container inside it that takes taps.
+	// Where a touch on a row that selects nothing lands: the first container inside it that takes taps.
 	static View RowBody(View view) => HasTap(view) ? view
 		: ((IVisualTreeElement)view).GetVisualChildren().OfType<View>().Where(v => v is Layout or ContentView or SwipeView).Select(RowBody).FirstOrDefault(v => v != null);
 
