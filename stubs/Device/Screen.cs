@@ -375,12 +375,18 @@ sealed class Screen
 				}
 				else if (items.SelectionMode == SelectionMode.Single)
 					items.SelectedItem = row.Item;
+				else if (row.View is View content && RowBody(content) is View body)
+					TapGesture(body);
 				break;
 			case ItemsView when row.View is View content:
 				TapGesture(content);
 				break;
 		}
 	}
+
+	// Where a touch on a row that selects nothing lands: the first container inside it that takes taps.
+	static View RowBody(View view) => HasTap(view) ? view
+		: ((IVisualTreeElement)view).GetVisualChildren().OfType<View>().Where(v => v is Layout or ContentView or SwipeView).Select(RowBody).FirstOrDefault(v => v != null);
 
 	public void Type(object target, string text)
 	{
