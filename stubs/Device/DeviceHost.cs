@@ -2,6 +2,7 @@
 // MainActivity (through the MauiApplication/MauiAppCompatActivity stand-ins), then runs the phone's parts
 // (screen, touch, dialogs, lifecycle, hardware) from text commands. Program.cs and the tests both use it.
 using System.Globalization;
+using System.Reflection;
 using Android.Content;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
@@ -51,6 +52,11 @@ public sealed class DeviceHost
 		// A phone starts the app in a new process: nothing an earlier app in this process registered stays.
 		CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger.Default.Reset();
 		CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Reset();
+		// Nor the flags and steps the app's own classes keep in static fields (login step, in background, sound timers...).
+		foreach (var field in typeof(WelveRio.App).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
+			.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+			.Where(f => !f.IsLiteral && !f.IsInitOnly && (f.FieldType == typeof(bool) || f.FieldType.IsEnum)))
+			field.SetValue(null, Activator.CreateInstance(field.FieldType));
 		StandIn.Phone.Scanner = options.Scanner ?? "none";
 		StandIn.Phone.NetworkOn = options.NetworkOn;
 		StandIn.Phone.Report += Say;
