@@ -34,12 +34,21 @@ public sealed class Phone : IAsyncDisposable
 
 	public string Answer(string button) => Do("answer " + button);
 
-	/// <summary>The number of the first element whose line holds the text.</summary>
+	/// <summary>The number of the first element whose line holds the text (waiting a while for it to show).</summary>
 	public int Find(string text)
 	{
-		var element = Regex.Matches(Screen, @"^\s*\[(\d+)\] (.*)$", RegexOptions.Multiline).FirstOrDefault(m => m.Groups[2].Value.Contains(text));
+		Match element = null;
+		WaitFor(() => (element = Regex.Matches(Screen, @"^\s*\[(\d+)\] (.*)$", RegexOptions.Multiline).FirstOrDefault(m => m.Groups[2].Value.Contains(text))) != null);
 		Assert.True(element != null, $"\"{text}\" is not on screen:\n{Screen}");
 		return int.Parse(element.Groups[1].Value);
+	}
+
+	// The app may still be busy in the background when the device has settled: the screen is read again for a while.
+	bool WaitFor(Func<bool> shown)
+	{
+		for (var until = DateTime.Now.AddSeconds(10); !shown() && DateTime.Now < until; Thread.Sleep(100))
+			Screen = Device.Screen();
+		return shown();
 	}
 
 	public string Tap(string text) => Do($"tap {Find(text)}");
@@ -47,7 +56,7 @@ public sealed class Phone : IAsyncDisposable
 	/// <summary>Types into the entry with that placeholder (then its Completed runs).</summary>
 	public string Type(string placeholder, string text) => Do($"type {Find($"[{placeholder}]")} {text}");
 
-	public void Shows(string text) => Assert.True(Screen.Contains(text), $"\"{text}\" is not on screen:\n{Screen}");
+	public void Shows(string text) => Assert.True(WaitFor(() => Screen.Contains(text)), $"\"{text}\" is not on screen:\n{Screen}");
 
 	/// <summary>Driver code and PIN of the seed (stubs/Server/seed.json); the PIN's Return logs in.</summary>
 	public void LogIn(string code, string pin)
