@@ -240,7 +240,7 @@ public static class DeviceApi
 			var sheets = s.Runsheets.Where(r => r.FleetId == fleet?.FleetId && r.Date.Date == DateTime.Today).OrderBy(r => r.RunsheetId).ToList();
 			return sheets.Count == 0
 				? new VehicleQueryResponse { ErrMsg = $"No runsheet found today for vehicle '{fleet?.Code}'" }
-				: new VehicleQueryResponse { RunsheetId = sheets[0].RunsheetId, RunsheetNo = sheets[0].RunsheetNo, RunsheetCount = sheets.Count };
+				: new VehicleQueryResponse { RunsheetId = sheets[0].RunsheetId, RunsheetNo = sheets[0].RunsheetNo, RunsheetCount = s.RunsheetLoads.GetValueOrDefault(sheets[0].RunsheetNo)?.Count ?? 0 };
 		});
 		Put("api/Freightscan/RunsheetScan", c =>
 		{
