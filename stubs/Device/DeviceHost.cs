@@ -49,7 +49,7 @@ public sealed class DeviceHost
 	{
 		var data = options.DataFolder ?? Path.Combine(Path.GetTempPath(), "welverio-device-" + Guid.NewGuid().ToString("N"));
 		bool fresh = !Directory.Exists(data) || !Directory.EnumerateFileSystemEntries(data).Any();
-		// A phone starts the app in a new process: nothing an earlier app in this process registered stays.
+		// A phone starts the app in a new process: nothing an earlier app in this process registered or set stays.
 		CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger.Default.Reset();
 		CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Reset();
 		// Nor the flags and steps the app's own classes keep in static fields (login step, in background, sound timers...).
