@@ -238,16 +238,16 @@ namespace WelveRio.MessageQueue
         }
 
         /// <summary>
-        /// Dequeues the head and marks the message sent in the store under one lock, so count and
-        /// store change together; only persisted messages raise HttpMessageSent, which drives the
-        /// sent counter.
+        /// Marks the message sent in the store, then dequeues the head, so an enqueue that finds the
+        /// queue empty never reloads it from the store; only persisted messages raise
+        /// HttpMessageSent, which drives the sent counter.
         /// </summary>
         private void ConfirmMessage(RestMessage msg)
         {
             lock (this)
             {
-                var queueCount = RemoveFromQueue();
                 _db.ConfirmSentMessage(msg);
+                var queueCount = RemoveFromQueue();
 
                 if (msg.Persist)
                 {
