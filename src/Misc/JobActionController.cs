@@ -682,8 +682,9 @@ public partial class JobActionController
 
     private bool JobRequiresCustomPhotos(AllocatedJob job)
     {
-        // A job with the setting Off, or with no detail lines, never needs custom photos.
-        if (job.CustomPhotoRequirementSetting == CustomPhotoRequirements.Off || job.JobDetailLines.Count <= 0)
+        // A job with the setting Off or NotRequired, or with no detail lines, never needs custom photos
+        // (the page walks only jobs above NotRequired).
+        if (job.CustomPhotoRequirementSetting <= CustomPhotoRequirements.NotRequired || job.JobDetailLines.Count <= 0)
         {
             return false;
         }
