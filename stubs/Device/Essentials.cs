@@ -74,6 +74,7 @@ sealed class Essentials : IDeviceInfo, IConnectivity, IFileSystem, IGeolocation,
 		return false;
 	}
 
+	// Android opens a picked or captured file by its path.
 	static bool OpenRead(FileBase __instance, ref Task<Stream> __result)
 	{
 		__result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
