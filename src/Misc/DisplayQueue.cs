@@ -106,7 +106,7 @@ public class DisplayQueue
 
     private void Resume() // MUST already have the lock!!!
     {
-        if (_isPaused && _queue.Count > 0)
+        if (_isPaused)
         {
             _isPaused = false;
             if (!_isRunning) StartQueue();

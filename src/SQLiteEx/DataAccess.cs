@@ -646,7 +646,7 @@ public class DataAccess
                 // Otherwise only codes tied to one of the given debtors count.
                 if (debtorIds?.Any() == true)
                 {
-                    query = query.Where(fr => fr.DebtorId.HasValue && debtorIds.Contains(fr.DebtorId.Value));
+                    query = query.Where(fr => fr.DebtorId != null && debtorIds.Contains((int)fr.DebtorId));
                 }
                 return query.Any();
             }

@@ -48,9 +48,11 @@ public sealed class DeviceHost
 	{
 		var data = options.DataFolder ?? Path.Combine(Path.GetTempPath(), "welverio-device-" + Guid.NewGuid().ToString("N"));
 		bool fresh = !Directory.Exists(data) || !Directory.EnumerateFileSystemEntries(data).Any();
-		// A phone starts the app in a new process: nothing an earlier app in this process registered stays.
+		// A phone starts the app in a new process: nothing an earlier app in this process registered stays, and its login
+		// steps start again at the login page.
 		CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger.Default.Reset();
 		CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Reset();
+		WelveRio.HelperFunctions.ResetLoginProcessPage();
 		StandIn.Phone.Scanner = options.Scanner ?? "none";
 		StandIn.Phone.NetworkOn = options.NetworkOn;
 		StandIn.Phone.Report += Say;

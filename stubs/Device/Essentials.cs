@@ -1,7 +1,7 @@
 // Stands in for MAUI Essentials' Android implementations (device info, connectivity, file system, location,
 // camera capture, clipboard, display, app info), installed through Essentials' internal SetCurrent/SetDefault,
-// and for Android's answers that Essentials has no hook for (Lib.Harmony patches): runtime permissions, and
-// HTTP failing while the network is off.
+// and for Android's answers that Essentials has no hook for (Lib.Harmony patches): runtime permissions, opening a file,
+// and HTTP failing while the network is off.
 using System.Reflection;
 using HarmonyLib;
 using Microsoft.Maui.ApplicationModel;
@@ -55,6 +55,7 @@ sealed class Essentials : IDeviceInfo, IConnectivity, IFileSystem, IGeolocation,
 		harmony.Patch(permission.GetMethod(nameof(Permissions.BasePlatformPermission.RequestAsync)), new HarmonyMethod(typeof(Essentials), nameof(RequestStatus)));
 		harmony.Patch(typeof(SocketsHttpHandler).GetMethod("SendAsync", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(HttpRequestMessage), typeof(CancellationToken)]),
 			new HarmonyMethod(typeof(Essentials), nameof(SendWhileOffline)));
+		harmony.Patch(typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic), new HarmonyMethod(typeof(Essentials), nameof(OpenFile)));
 	}
 
 	void Set(Type type, string method) =>
@@ -70,6 +71,13 @@ sealed class Essentials : IDeviceInfo, IConnectivity, IFileSystem, IGeolocation,
 	{
 		CheckStatus(__instance, ref __result);
 		_current._say($"Permission request {__instance.GetType().Name}: {__result.Result}");
+		return false;
+	}
+
+	// Android opens a picked or captured file from its path.
+	static bool OpenFile(FileBase __instance, ref Task<Stream> __result)
+	{
+		__result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
 		return false;
 	}
 
