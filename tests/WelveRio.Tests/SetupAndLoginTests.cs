@@ -55,6 +55,16 @@ public class SetupAndLoginTests
 	}
 
 	[Fact]
+	public async Task Job03_LocationRefusedLeadsToThePermissionsPage()
+	{
+		await using var phone = await Phone.StartAsync(options: new() { DeniedPermissions = ["LocationAlways"] });
+		phone.LogIn("1001", "1111");
+		phone.Shows("Background GPS Tracking Declaration");
+		phone.Answer("Accept");
+		phone.Shows("Please ensure you have selected");
+	}
+
+	[Fact]
 	public async Task Job04_FleetLoginReachesMyPud()
 	{
 		await using var phone = await Phone.StartAsync();
