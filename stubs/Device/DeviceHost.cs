@@ -232,7 +232,9 @@ public sealed class DeviceHost
 				_ui.Invoke(() => ((IApplication)Application.Current).ThemeChanged());
 				break;
 			case "wait":
-				Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, CultureInfo.InvariantCulture)));
+				if (!double.TryParse(rest, CultureInfo.InvariantCulture, out var seconds) || seconds < 0)
+					throw new DeviceException("wait SECONDS");
+				_ui.Advance(TimeSpan.FromSeconds(seconds), WaitIdle);
 				break;
 			case "quit":
 				_ui.Invoke(() =>

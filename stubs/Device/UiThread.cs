@@ -1,5 +1,6 @@
 // Stands in for Android's main looper as MAUI's dispatcher sees it: one UI thread with a queue, delayed
 // posts and timers, installed with DispatcherProvider.SetCurrent, plus the idle test the device waits on.
+// Its clock is the real one plus the time let pass by Advance (the device's `wait`).
 using System.Diagnostics;
 using Microsoft.Maui.Dispatching;
 
@@ -14,6 +15,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 	long _seq;
 	bool _running;
 	DateTime _lastBusy = DateTime.UtcNow;
+	TimeSpan _passed;
 	static int _httpInFlight;
 
 	public event Action<Exception> Crashed;
@@ -25,6 +27,9 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 		DiagnosticListener.AllListeners.Subscribe(new HttpWatch());
 	}
 
+	// The loop's clock; read and moved under _lock.
+	DateTime Now => DateTime.UtcNow + _passed;
+
 	public bool IsDispatchRequired => Thread.CurrentThread != _thread;
 
 	public bool Dispatch(Action action)
@@ -35,7 +40,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 
 	public bool DispatchDelayed(TimeSpan delay, Action action)
 	{
-		lock (_lock) { _timers.Enqueue(action, (DateTime.UtcNow + delay, _seq++)); Monitor.Pulse(_lock); }
+		lock (_lock) { _timers.Enqueue(action, (Now + delay, _seq++)); Monitor.Pulse(_lock); }
 		return true;
 	}
 
@@ -66,13 +71,35 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 			lock (_lock)
 			{
 				busy = _running || _queue.Count > 0 || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0
-					|| (_timers.TryPeek(out _, out var due) && due.Item1 < DateTime.UtcNow + settle);
+					|| (_timers.TryPeek(out _, out var due) && due.Item1 < Now + settle);
 				if (busy)
 					_lastBusy = DateTime.UtcNow;
 			}
 			if (!busy && DateTime.UtcNow - _lastBusy >= settle)
 				return;
 			Thread.Sleep(20);
+		}
+	}
+
+	// Lets the span pass at once: each timer or delayed post due in it runs in turn, followed by the wait given.
+	public void Advance(TimeSpan span, Action waitIdle)
+	{
+		DateTime end;
+		lock (_lock)
+			end = Now + span;
+		while (true)
+		{
+			lock (_lock)
+			{
+				bool due = _timers.TryPeek(out _, out var next) && next.Item1 <= end;
+				var to = due ? next.Item1 : end;
+				if (to > Now)
+					_passed += to - Now;
+				Monitor.Pulse(_lock);
+				if (!due)
+					return;
+			}
+			waitIdle();
 		}
 	}
 
@@ -87,7 +114,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 				_running = false;
 				while (true)
 				{
-					if (_timers.TryPeek(out var timed, out var due) && due.Item1 <= DateTime.UtcNow)
+					if (_timers.TryPeek(out var timed, out var due) && due.Item1 <= Now)
 					{
 						_timers.Dequeue();
 						action = timed;
@@ -95,7 +122,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 					}
 					if (_queue.TryDequeue(out action))
 						break;
-					var wait = _timers.TryPeek(out _, out due) ? due.Item1 - DateTime.UtcNow : Timeout.InfiniteTimeSpan;
+					var wait = _timers.TryPeek(out _, out due) ? due.Item1 - Now : Timeout.InfiniteTimeSpan;
 					Monitor.Wait(_lock, wait < TimeSpan.Zero ? TimeSpan.Zero : wait);
 				}
 				_running = true;
