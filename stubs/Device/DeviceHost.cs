@@ -51,6 +51,7 @@ public sealed class DeviceHost
 		// A phone starts the app in a new process: nothing an earlier app in this process registered stays.
 		CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger.Default.Reset();
 		CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Reset();
+		ResetAppStatics();
 		StandIn.Phone.Scanner = options.Scanner ?? "none";
 		StandIn.Phone.NetworkOn = options.NetworkOn;
 		StandIn.Phone.Report += Say;
@@ -87,6 +88,24 @@ public sealed class DeviceHost
 		if (fresh)
 			Task.Run(() => Firebase.Messaging.FirebaseMessagingService.NewToken("fcm-" + Guid.NewGuid().ToString("N"))).Wait();
 		WaitIdle();
+		_ui.Invoke(NoteAppStatics);
+	}
+
+	static List<(System.Reflection.FieldInfo Field, object Value)> _appStatics;
+
+	// A new process starts the app's static fields afresh: values and strings as the first start in this
+	// process left them, objects none.
+	static void ResetAppStatics()
+	{
+		foreach (var (field, value) in _appStatics ?? [])
+			field.SetValue(null, value is ValueType or string or Version ? value : null);
+	}
+
+	static void NoteAppStatics()
+	{
+		const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly;
+		_appStatics ??= typeof(MainApplication).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
+			.SelectMany(t => t.GetFields(statics)).Where(f => !f.IsLiteral && !f.IsInitOnly).Select(f => (f, f.GetValue(null))).ToList();
 	}
 
 	void Say(string line)
