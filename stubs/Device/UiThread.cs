@@ -16,12 +16,14 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 	bool _running;
 	DateTime _lastBusy = DateTime.UtcNow;
 	TimeSpan _passed;
+	readonly int _hostPoolThreads;
 	static int _httpInFlight;
 
 	public event Action<Exception> Crashed;
 
 	public UiThread()
 	{
+		_hostPoolThreads = PoolThreadsWorking();
 		_thread = new Thread(Loop) { IsBackground = true, Name = "main" };
 		_thread.Start();
 		DiagnosticListener.AllListeners.Subscribe(new HttpWatch());
@@ -60,7 +62,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 
 	public void Invoke(Action action) => Invoke(() => { action(); return 0; });
 
-	// Idle: nothing queued or running on the UI thread, no timer due soon, no thread-pool work and no
+	// Idle: nothing queued or running on the UI thread, no timer due soon, no thread-pool work queued or running and no
 	// HTTP request in flight, for the whole settle time (or until max has passed).
 	public void WaitIdle(TimeSpan settle, TimeSpan max)
 	{
@@ -70,7 +72,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 			bool busy;
 			lock (_lock)
 			{
-				busy = _running || _queue.Count > 0 || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0
+				busy = _running || _queue.Count > 0 || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0 || PoolThreadsWorking() > 0
 					|| (_timers.TryPeek(out _, out var due) && due.Item1 < Now + settle);
 				if (busy)
 					_lastBusy = DateTime.UtcNow;
@@ -101,6 +103,14 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 			}
 			waitIdle();
 		}
+	}
+
+	// Thread-pool threads running work now, less the one waiting here and those the host kept busy before the app.
+	int PoolThreadsWorking()
+	{
+		ThreadPool.GetMaxThreads(out var max, out _);
+		ThreadPool.GetAvailableThreads(out var available, out _);
+		return max - available - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0) - _hostPoolThreads;
 	}
 
 	void Loop()

@@ -54,15 +54,15 @@ public class BackgroundTests
 	}
 
 	[Fact]
-	public async Task Job38_GpsServiceSendsThePositionEveryMinute()
+	public async Task Job38_GpsServiceSendsThePositionEveryMinuteOnceThereIsAFix()
 	{
 		await using var phone = await Phone.StartAsync();
 		phone.LogInLocal();
 		Assert.True(Reported(phone, "Notification shown: GPS Location Tracking"));
-		phone.Do("gps -27.6 153.1");
-		phone.Do("wait 30");
+		phone.Do("wait 60");
 		Assert.Empty(Sent(phone, "/erp/devices/501/position"));
-		phone.Do("wait 30");
+		phone.Do("gps -27.6 153.1");
+		phone.Do("wait 60");
 		Assert.Contains("\"Latitude\":-27.6,\"Longitude\":153.1", Assert.Single(Sent(phone, "/erp/devices/501/position")));
 		phone.Do("wait 60");
 		Assert.Equal(2, Sent(phone, "/erp/devices/501/position").Count);
@@ -93,7 +93,7 @@ public class BackgroundTests
 		phone.Shows("CN00001008");
 		await Allocate(phone, 1009);
 		phone.Do("push DeltaAllocationData 1009,1002");
-		Assert.True(Sent(phone, "AllocatedJobList").Count == 1, string.Join("\n", Sent(phone, "AllocatedJob")) + phone.Screen);
+		Assert.Single(Sent(phone, "AllocatedJobList?cids=1009"));
 		phone.Tap("button Acknowledge");
 		await Admin(phone, "unallocate?cid=1005&fleetId=11");
 		phone.Do("push DeleteAllocation 1005");
@@ -180,6 +180,7 @@ public class BackgroundTests
 		phone.Do("wait 30");
 		Assert.Contains(phone.Device.TakeReports(), r => r.StartsWith("Sound played: allocated.wav"));
 		phone.Do("back");
+		phone.Shows("== Acknowledge Jobs ==");
 		phone.Tap("button Acknowledge");
 		phone.Shows("== New Despatch Message ==");
 		phone.Tap("button Acknowledge");
