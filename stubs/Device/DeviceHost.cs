@@ -52,11 +52,7 @@ public sealed class DeviceHost
 		// A phone starts the app in a new process: nothing an earlier app in this process registered or set stays.
 		CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger.Default.Reset();
 		CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Reset();
-		// Nor the flags and steps the app's own classes keep in static fields (login step, in background, sound timers...).
-		foreach (var field in typeof(WelveRio.App).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
-			.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-			.Where(f => !f.IsLiteral && !f.IsInitOnly && (f.FieldType == typeof(bool) || f.FieldType.IsEnum)))
-			field.SetValue(null, Activator.CreateInstance(field.FieldType));
+		ResetAppStatics();
 		StandIn.Phone.Scanner = options.Scanner ?? "none";
 		StandIn.Phone.NetworkOn = options.NetworkOn;
 		StandIn.Phone.Report += Say;
@@ -93,6 +89,24 @@ public sealed class DeviceHost
 		if (fresh)
 			Task.Run(() => Firebase.Messaging.FirebaseMessagingService.NewToken("fcm-" + Guid.NewGuid().ToString("N"))).Wait();
 		WaitIdle();
+		_ui.Invoke(NoteAppStatics);
+	}
+
+	static List<(FieldInfo Field, object Value)> _appStatics;
+
+	// A new process starts the app's static fields afresh: values and strings as the first start in this
+	// process left them, objects none.
+	static void ResetAppStatics()
+	{
+		foreach (var (field, value) in _appStatics ?? [])
+			field.SetValue(null, value is ValueType or string or Version ? value : null);
+	}
+
+	static void NoteAppStatics()
+	{
+		const BindingFlags statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+		_appStatics ??= typeof(MainApplication).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
+			.SelectMany(t => t.GetFields(statics)).Where(f => !f.IsLiteral && !f.IsInitOnly).Select(f => (f, f.GetValue(null))).ToList();
 	}
 
 	void Say(string line)
@@ -238,7 +252,9 @@ public sealed class DeviceHost
 				_ui.Invoke(() => ((IApplication)Application.Current).ThemeChanged());
 				break;
 			case "wait":
-				Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, CultureInfo.InvariantCulture)));
+				if (!double.TryParse(rest, CultureInfo.InvariantCulture, out var seconds) || seconds < 0)
+					throw new DeviceException("wait SECONDS");
+				_ui.Advance(TimeSpan.FromSeconds(seconds), WaitIdle);
 				break;
 			case "quit":
 				_ui.Invoke(() =>

@@ -1,5 +1,6 @@
 // Stands in for Android's main looper as MAUI's dispatcher sees it: one UI thread with a queue, delayed
 // posts and timers, installed with DispatcherProvider.SetCurrent, plus the idle test the device waits on.
+// Its clock is the real one plus the time let pass by Advance (the device's `wait`).
 using System.Diagnostics;
 using Microsoft.Maui.Dispatching;
 
@@ -14,16 +15,22 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 	long _seq;
 	bool _running;
 	DateTime _lastBusy = DateTime.UtcNow;
+	TimeSpan _passed;
+	readonly int _hostPoolThreads;
 	static int _httpInFlight;
 
 	public event Action<Exception> Crashed;
 
 	public UiThread()
 	{
+		_hostPoolThreads = PoolThreadsWorking();
 		_thread = new Thread(Loop) { IsBackground = true, Name = "main" };
 		_thread.Start();
 		DiagnosticListener.AllListeners.Subscribe(new HttpWatch());
 	}
+
+	// The loop's clock; read and moved under _lock.
+	DateTime Now => DateTime.UtcNow + _passed;
 
 	public bool IsDispatchRequired => Thread.CurrentThread != _thread;
 
@@ -35,7 +42,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 
 	public bool DispatchDelayed(TimeSpan delay, Action action)
 	{
-		lock (_lock) { _timers.Enqueue(action, (DateTime.UtcNow + delay, _seq++)); Monitor.Pulse(_lock); }
+		lock (_lock) { _timers.Enqueue(action, (Now + delay, _seq++)); Monitor.Pulse(_lock); }
 		return true;
 	}
 
@@ -55,7 +62,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 
 	public void Invoke(Action action) => Invoke(() => { action(); return 0; });
 
-	// Idle: nothing queued or running on the UI thread, no timer due soon, no thread-pool work and no
+	// Idle: nothing queued or running on the UI thread, no timer due soon, no thread-pool work queued or running and no
 	// HTTP request in flight, for the whole settle time (or until max has passed).
 	public void WaitIdle(TimeSpan settle, TimeSpan max)
 	{
@@ -65,8 +72,8 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 			bool busy;
 			lock (_lock)
 			{
-				busy = _running || _queue.Count > 0 || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0
-					|| (_timers.TryPeek(out _, out var due) && due.Item1 < DateTime.UtcNow + settle);
+				busy = _running || _queue.Count > 0 || Volatile.Read(ref _httpInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0 || PoolThreadsWorking() > 0
+					|| (_timers.TryPeek(out _, out var due) && due.Item1 < Now + settle);
 				if (busy)
 					_lastBusy = DateTime.UtcNow;
 			}
@@ -74,6 +81,36 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 				return;
 			Thread.Sleep(20);
 		}
+	}
+
+	// Lets the span pass at once: each timer or delayed post due in it runs in turn, followed by the wait given.
+	public void Advance(TimeSpan span, Action waitIdle)
+	{
+		DateTime end;
+		lock (_lock)
+			end = Now + span;
+		while (true)
+		{
+			lock (_lock)
+			{
+				bool due = _timers.TryPeek(out _, out var next) && next.Item1 <= end;
+				var to = due ? next.Item1 : end;
+				if (to > Now)
+					_passed += to - Now;
+				Monitor.Pulse(_lock);
+				if (!due)
+					return;
+			}
+			waitIdle();
+		}
+	}
+
+	// Thread-pool threads running work now, less the one waiting here and those the host kept busy before the app.
+	int PoolThreadsWorking()
+	{
+		ThreadPool.GetMaxThreads(out var max, out _);
+		ThreadPool.GetAvailableThreads(out var available, out _);
+		return max - available - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0) - _hostPoolThreads;
 	}
 
 	void Loop()
@@ -87,7 +124,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 				_running = false;
 				while (true)
 				{
-					if (_timers.TryPeek(out var timed, out var due) && due.Item1 <= DateTime.UtcNow)
+					if (_timers.TryPeek(out var timed, out var due) && due.Item1 <= Now)
 					{
 						_timers.Dequeue();
 						action = timed;
@@ -95,7 +132,7 @@ sealed class UiThread : IDispatcher, IDispatcherProvider
 					}
 					if (_queue.TryDequeue(out action))
 						break;
-					var wait = _timers.TryPeek(out _, out due) ? due.Item1 - DateTime.UtcNow : Timeout.InfiniteTimeSpan;
+					var wait = _timers.TryPeek(out _, out due) ? due.Item1 - Now : Timeout.InfiniteTimeSpan;
 					Monitor.Wait(_lock, wait < TimeSpan.Zero ? TimeSpan.Zero : wait);
 				}
 				_running = true;
