@@ -81,7 +81,10 @@ public sealed class Phone : IAsyncDisposable
 
 	public async ValueTask DisposeAsync()
 	{
+		// The app finishes what it started before it is closed, so nothing of it runs on in the next test's app.
+		Device?.WaitIdle();
 		Device?.Execute("quit");
+		Device?.WaitIdle();
 		await Server.DisposeAsync();
 	}
 }
