@@ -62,6 +62,11 @@ public class SetupAndLoginTests
 		phone.Shows("Background GPS Tracking Declaration");
 		phone.Answer("Accept");
 		phone.Shows("Please ensure you have selected");
+		// Leaving the page ends its wait for the permission: still refused, the driver is logged out.
+		phone.Tap("button Cancel");
+		phone.Shows("Forced Logout");
+		phone.Answer("OK");
+		phone.Shows("== Driver Login ==");
 	}
 
 	[Fact]
