@@ -17,11 +17,8 @@ public class BackgroundTests
 	static Task Allocate(Phone phone, int consignmentId) =>
 		Admin(phone, "allocations", $"{{\"ConsignmentID\":{consignmentId},\"FleetId\":11,\"RunsheetID\":7001,\"PickupOrDelivery\":\"Pickup\",\"PickupOrder\":9}}");
 
-	static List<string> Sent(Phone phone, string path)
-	{
-		lock (phone.Server.State.Sync)
-			return phone.Server.State.Requests.Where(r => r.Path.Contains(path)).Select(r => r.Path + " " + r.Body).ToList();
-	}
+	static List<string> Sent(Phone phone, string path) =>
+		phone.Requests().Where(r => r.Path.Contains(path)).Select(r => r.Path + " " + r.Body).ToList();
 
 	static bool Reported(Phone phone, string text) => phone.Device.Reports.Any(r => r.Contains(text));
 

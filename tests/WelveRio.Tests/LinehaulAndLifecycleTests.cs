@@ -22,11 +22,7 @@ public class LinehaulAndLifecycleTests
 		return phone;
 	}
 
-	static bool Sent(Phone phone, string path)
-	{
-		lock (phone.Server.State.Sync)
-			return phone.Server.State.Requests.Any(r => r.Path.Contains(path) && r.Status == 200);
-	}
+	static bool Sent(Phone phone, string path) => phone.Requests().Any(r => r.Path.Contains(path) && r.Status == 200);
 
 	static ManifestStatusCode Status(Phone phone)
 	{

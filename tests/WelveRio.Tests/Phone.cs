@@ -56,6 +56,13 @@ public sealed class Phone : IAsyncDisposable
 	/// <summary>Types into the entry with that placeholder (then its Completed runs).</summary>
 	public string Type(string placeholder, string text) => Do($"type {Find($"[{placeholder}]")} {text}");
 
+	/// <summary>What the server has received so far.</summary>
+	public List<RequestLog> Requests()
+	{
+		lock (Server.State.Sync)
+			return Server.State.Requests.ToList();
+	}
+
 	public void Shows(string text) => Assert.True(WaitFor(() => Screen.Contains(text)), $"\"{text}\" is not on screen:\n{Screen}");
 
 	/// <summary>Driver code and PIN of the seed (stubs/Server/seed.json); the PIN's Return logs in.</summary>

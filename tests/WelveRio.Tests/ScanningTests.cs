@@ -18,11 +18,8 @@ public class ScanningTests
 		return phone;
 	}
 
-	static string Sent(Phone phone, string path)
-	{
-		lock (phone.Server.State.Sync)
-			return string.Join("\n", phone.Server.State.Requests.Where(r => r.Path.StartsWith(path) && r.Status == 200).Select(r => r.Path + " " + r.Body));
-	}
+	static string Sent(Phone phone, string path) =>
+		string.Join("\n", phone.Requests().Where(r => r.Path.StartsWith(path) && r.Status == 200).Select(r => r.Path + " " + r.Body));
 
 	/// <summary>Job page of CN00001001 (pickup) → its freight line's LPN page.</summary>
 	static void OpenPickupLine(Phone phone)

@@ -7,13 +7,7 @@ namespace WelveRio.Tests;
 // arrival, the location map and logging out.
 public class ShiftAndMenuTests
 {
-	static List<RequestLog> Requests(Phone phone)
-	{
-		lock (phone.Server.State.Sync)
-			return phone.Server.State.Requests.ToList();
-	}
-
-	static bool Sent(Phone phone, string pathStart) => Requests(phone).Any(r => r.Path.StartsWith(pathStart));
+	static bool Sent(Phone phone, string pathStart) => phone.Requests().Any(r => r.Path.StartsWith(pathStart));
 
 	static void OpenMenuItem(Phone phone, string item)
 	{
@@ -55,7 +49,7 @@ public class ShiftAndMenuTests
 		phone.Tap("tap area");
 		phone.Tap("button Accept");
 		phone.Shows("== Driver Requirements ==");
-		Assert.Contains(Requests(phone), r => r.Path == "/erp/runsheets/7001/driver-checklist/login" && r.Body.Contains("\"Selected\":true"));
+		Assert.Contains(phone.Requests(), r => r.Path == "/erp/runsheets/7001/driver-checklist/login" && r.Body.Contains("\"Selected\":true"));
 	}
 
 	[Fact]
