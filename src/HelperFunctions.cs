@@ -1011,7 +1011,7 @@ namespace WelveRio
                 var continueWithCamera = true;
 
                 // when a hardware scanner is available, ask if the driver wants to use the hardware scanner, but only ask once, until camera or hardware is unavailable
-                if (Database.Instance.ScannerType > Database.HardwareScannerType.None && !Database.Instance.HardwareScannerAcknowledged)
+                if (Database.Instance.ScannerType > Database.HardwareScannerType.ZXing && !Database.Instance.HardwareScannerAcknowledged)
                 {
                     continueWithCamera = await Application.Current.MainPage.DisplayAlert(
                                                                                          $"{Database.Instance.ScannerType} Hardware Detected",

@@ -1071,8 +1071,7 @@ namespace WelveRio
 
         public static void EnqueueCustomPhotoRequirementMessage(int consignmentId, string fileName, byte[] encodedImage, GpsPosition position)
         {
-            // The position must not be null because both coordinates are read without a check.
-            var location = new DTPoint { Latitude = position.Latitude, Longitude = position.Longitude };       
+            var location = position == null ? null : new DTPoint { Latitude = position.Latitude, Longitude = position.Longitude };       
             
             // Uses the newer internal route with POST, and the body is an array of attachments.
             // The extension is always sent as "jpg", whatever the file name says.

@@ -122,7 +122,7 @@ namespace WelveRio.ViewModels
             get => _assetSelected;
             // IsSectionSearchVisible and IsIssueDescriptionVisible derive from this flag, so their
             // change notices are raised with it.
-            private set => SetProperty(ref _assetSelected, value, nameof(IsSectionSearchVisible), nameof(IsIssueDescriptionVisible));
+            private set => SetProperty(ref _assetSelected, value, nameof(AssetSelected), nameof(IsSectionSearchVisible), nameof(IsIssueDescriptionVisible));
         }
 
         public bool IsSectionSearchVisible => AssetSelected && !IsSectionSelected;

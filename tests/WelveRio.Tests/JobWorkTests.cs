@@ -160,11 +160,10 @@ public class JobWorkTests
 	}
 
 	[Fact]
-	public async Task Job14_CustomPhotosUploadOneSetPerItem()
+	public async Task Job14_CustomPhotosUploadOneSetPerItemWithOrWithoutAFix()
 	{
 		await using var phone = await Phone.StartAsync();
 		phone.LogInLocal();
-		phone.Do("gps -27.40 153.00");
 		phone.Tap("CN00001007");
 		ArriveAndComplete(phone);
 		phone.Shows("CN00001007 - 1 of 2");
@@ -172,12 +171,16 @@ public class JobWorkTests
 		phone.Do("tap " + (phone.Find("button Next") - 1));
 		phone.Tap("button Next");
 		phone.Shows("CN00001007 - 2 of 2");
+		phone.Do("gps -27.40 153.00");
 		phone.Do("tap " + (phone.Find("button Next") - 1));
 		phone.Tap("button Done");
 		phone.Shows("== My PUD ==");
 		lock (phone.Server.State.Sync)
 			Assert.Equal(new[] { "CN00001007_PUP_Load_Secured_1of2", "CN00001007_PUP_Load_Secured_2of2" },
 				phone.Server.State.Con(1007).Attachments.Select(a => a.Name));
+		var uploads = phone.Requests().Where(r => r.Path == "/erp/consignments/1007/attachments").Select(r => r.Body).ToList();
+		Assert.Contains("\"Position\":null", uploads[0]);
+		Assert.Contains("\"Latitude\":-27.4", uploads[1]);
 	}
 
 	[Fact]

@@ -221,7 +221,12 @@ public class ScanningTests
 		phone.Tap("toolbar icon");
 		phone.Tap("Scan Barcodes");
 		if (scanner == "none")
+		{
+			phone.Do("home");
+			phone.Do("resume");
 			phone.Tap("button Scan");
+			Assert.DoesNotContain("Hardware Detected", phone.Screen);
+		}
 		phone.Do("scan CN00001001001002");
 		phone.Shows("== Scanned Barcodes ==");
 		phone.Shows("CN00001001001002 | Item 1 of 2");

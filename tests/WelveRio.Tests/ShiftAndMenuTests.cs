@@ -96,6 +96,8 @@ public class ShiftAndMenuTests
 		phone.Shows("Asset 'NOPE' not found");
 		phone.Answer("OK");
 		phone.Type("Asset No/Rego", "ABC123");
+		phone.Shows("link T101 [ABC123]");
+		Assert.DoesNotContain("Asset No/Rego", phone.Screen);
 		phone.Type("Search for sections or sub-sections", "Fro");
 		phone.Tap("row: Brakes - Front");
 		phone.Do($"tap {phone.Find("label Medium") - 1}");
