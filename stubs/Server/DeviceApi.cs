@@ -1,5 +1,5 @@
 // Stands in for the carrier's server: the device API that the app's RestService calls directly and
-// its message queue sends (always as PUT) (shared/gaps/server.md §3 A–M).
+// its message queue sends (always as PUT).
 using System.Diagnostics;
 using VELVATRO.DTO;
 using VELVATRO.DTO.SmartSCAN;

@@ -1,5 +1,5 @@
 // Stands in for the carrier's server: the ERP API under /erp/ that the app's Obdero client calls and
-// its message queue posts to (shared/gaps/maker-obdero.md §5, server.md §3 B0, E13, G2, J, K5, L3).
+// its message queue posts to.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obdero.Client.Infrastructure.Services.Api.Consignments.DTClasses;

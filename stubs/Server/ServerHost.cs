@@ -1,6 +1,5 @@
 // Stands in for the carrier's server: hosts the device API and the ERP API on 127.0.0.1 and routes
-// each request through authentication, MSGID de-duplication and the in-memory state
-// (shared/gaps/server.md §0, §1, §4.7).
+// each request through authentication, MSGID de-duplication and the in-memory state.
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -184,7 +183,7 @@ public sealed class ServerHost : IAsyncDisposable, IDisposable
 
 	private record AdminMessage(int FleetId, string From, string Message, List<int> ConsignmentIds);
 
-	/// <summary>Test hooks the app never calls (server.md §4.7).</summary>
+	/// <summary>Test hooks the app never calls.</summary>
 	private static void MapAdmin(WebApplication app, State s)
 	{
 		void Admin(string method, string route, Func<Call, object> f) => Map(app, s, method, "_admin/" + route, Auth.None, f);

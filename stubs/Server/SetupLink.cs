@@ -1,5 +1,4 @@
-// Stands in for the carrier's server: builds the setup link the app's About page reads
-// (shared/gaps/server.md §2).
+// Stands in for the carrier's server: builds the setup link the app's About page reads.
 using System.Security.Cryptography;
 using System.Text;
 

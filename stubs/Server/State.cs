@@ -1,5 +1,5 @@
 // Stands in for the carrier's server: its in-memory state, loaded from seed.json, and the rules that
-// change it (shared/gaps/server.md §4, §5).
+// change it.
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
@@ -25,7 +25,7 @@ public class ServerSettings
 
 public class Branch { public int BranchId; public string Name, DepotName, DepotSuburb; public List<DTODockLocation> Docks = new(); public BranchGeofences Fences; }
 public class Device { public int MobilityDeviceId; public string DeviceUniqueId, DeviceCode, PushToken; public int? FleetId; public bool Deregistered; }
-public class Driver { public int DriverId; public string Code, Pin, Name; public JobAllocationType AllocationType; public List<DriverRequirement> Requirements = new(); }
+public class Driver { public int DriverId; public string Code, Pin, Name; public JobAllocationType AllocationType; public List<DriverRequirement> Requirements = new(); public JObject LoginSettings; }
 public class FleetGroup { public int Id; public bool IsLinehaul; public long LastUpdated; public List<ChecklistItem> Items = new(); }
 public class Fleet { public int FleetId, FleetGroupId, BranchId; public string Code, Rego; public bool ExcludeFromWorkshop; public DTOAssetSections Asset; }
 public class Debtor { public int DebtorId; public string Name; public bool AllowPdaDeliveryCodes, OnlyUseDebtorDeliveryCodes; }
@@ -236,7 +236,11 @@ public class State
 	/// <summary>B1 (fleetLogin false) and B2: checks code and PIN, device, licences and fleet lock; opens a session.</summary>
 	public DriverLoginResponse Login(DriverLoginRequest request, bool fleetLogin)
 	{
-		var r = LoginDefaults.ToObject<DriverLoginResponse>(JsonSerializer.Create(Json.Device));
+		var driver = Drivers.Find(d => d.Code == request?.LoginCode?.Trim() && d.Pin == request?.LoginPin?.Trim());
+		// A driver's own login settings override the defaults.
+		var settings = (JObject)LoginDefaults.DeepClone();
+		if (driver?.LoginSettings != null) settings.Merge(driver.LoginSettings);
+		var r = settings.ToObject<DriverLoginResponse>(JsonSerializer.Create(Json.Device));
 		r.APIVersion = Server.ApiVersion;
 		r.ErpApiUrl = BaseUrl + "erp/";
 		r.EntityID = EntityId;
@@ -247,7 +251,6 @@ public class State
 		r.FreightProductLastUpdated = FreightProducts.LastUpdated;
 		r.DASLastUpdated = AcceptanceStatements.LastUpdatedUTC;
 
-		var driver = Drivers.Find(d => d.Code == request?.LoginCode?.Trim() && d.Pin == request?.LoginPin?.Trim());
 		if (driver == null)
 		{
 			r.AccountID = -1;

@@ -6,7 +6,7 @@ namespace WelveRio.Tests;
 // Jobs 37-42: forced logout, GPS tracking, geofences, pushes, offline sending, pop-ups and sounds.
 public class BackgroundTests
 {
-	// The server's test hooks (server.md §4.7) prepare what a push then announces.
+	// The server's test hooks (/_admin) prepare what a push then announces.
 	static async Task Admin(Phone phone, string route, string json = "")
 	{
 		using var http = new HttpClient();

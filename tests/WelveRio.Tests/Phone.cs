@@ -72,10 +72,10 @@ public sealed class Phone : IAsyncDisposable
 		Type("Pin", pin);
 	}
 
-	/// <summary>Alex Local (1001) into fleet T101 through the start-of-shift steps, to My PUD with the jobs acknowledged.</summary>
-	public void LogInLocal()
+	/// <summary>Alex Local (1001), or another local driver, into fleet T101 through the start-of-shift steps, to My PUD with the jobs acknowledged.</summary>
+	public void LogInLocal(string code = "1001", string pin = "1111")
 	{
-		LogIn("1001", "1111");
+		LogIn(code, pin);
 		Type("Fleet Code or Vehicle Rego", "T101");
 		Tap("Tyres OK");
 		Tap("tap area");

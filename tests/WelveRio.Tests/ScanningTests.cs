@@ -77,7 +77,8 @@ public class ScanningTests
 	[Fact]
 	public async Task Job24_AppliedLpnTravelsInThePickupsCompletion()
 	{
-		await using var phone = await StartAsync(null, ("LinkLPNsToDetailLines", false), ("DefaultCustomPhotoRequirements", 0));
+		await using var phone = await Phone.StartAsync();
+		phone.LogInLocal("1003", "4444");
 		phone.Tap("CN00001001");
 		phone.Tap("toolbar icon");
 		phone.Tap("Apply LPN");
