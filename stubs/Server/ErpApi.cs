@@ -25,7 +25,7 @@ public static class ErpApi
 		Erp("POST", "authentication/login", c =>
 		{
 			var q = c.B<LoginRequest>();
-			var driver = s.Drivers.Find(d => d.Code == q?.LoginCode?.Trim() && d.Pin == q?.LoginPin?.Trim());
+			var driver = s.FindDriver(q?.LoginCode, q?.LoginPin);
 			if (driver == null) return Errors(400, "Invalid login code or PIN");
 			if (q.ApplicationId != s.Server.ErpApplicationId) return Errors(400, $"Application {q.ApplicationId} may not log in");
 			var token = Guid.NewGuid().ToString("N");

@@ -233,10 +233,13 @@ public class State
 		return device;
 	}
 
+	/// <summary>The driver with this code and PIN, as both logins check them.</summary>
+	public Driver FindDriver(string code, string pin) => Drivers.Find(d => d.Code == code?.Trim() && d.Pin == pin?.Trim());
+
 	/// <summary>B1 (fleetLogin false) and B2: checks code and PIN, device, licences and fleet lock; opens a session.</summary>
 	public DriverLoginResponse Login(DriverLoginRequest request, bool fleetLogin)
 	{
-		var driver = Drivers.Find(d => d.Code == request?.LoginCode?.Trim() && d.Pin == request?.LoginPin?.Trim());
+		var driver = FindDriver(request?.LoginCode, request?.LoginPin);
 		// A driver's own login settings override the defaults.
 		var settings = (JObject)LoginDefaults.DeepClone();
 		if (driver?.LoginSettings != null) settings.Merge(driver.LoginSettings);
