@@ -33,7 +33,7 @@ public partial class App : Application
 
 	public static IServiceProvider ServiceProvider { get; private set; }
 
-	[GeneratedRegex(@"[\+-]?\d{0,2}?\.?\d*?")]
+	[GeneratedRegex(@"^[\+-]?\d{0,2}\.?\d*$")]
 	public static partial Regex ValidTemperatures();
 
 	[GeneratedRegex(@"[^0-9.]")]
