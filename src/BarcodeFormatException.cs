@@ -32,9 +32,9 @@ namespace WelveRio
             }
         }
         /// <summary>
-        /// This returns the wrapped exception, which is null when none was passed.
+        /// This returns the wrapped exception, or this exception when none was passed.
         /// </summary>
-        public override Exception GetBaseException() => _innerException;
+        public override Exception GetBaseException() => _innerException ?? this;
         /// <summary>
         /// Message is the description alone. The barcode and function appear only in ToString.
         /// </summary>
