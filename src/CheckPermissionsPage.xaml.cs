@@ -8,6 +8,7 @@ public partial class CheckPermissionsPage : ContentPage
 {
     private readonly Func<Task> _permissionGrantedAction;
     private PermissionStatus _previousPermission;
+    private int _appearanceId;
     
     public CheckPermissionsPage(Func<Task> permissionGrantedAction)
     {
@@ -17,13 +18,18 @@ public partial class CheckPermissionsPage : ContentPage
     
     protected override async void OnAppearing()
     {
+        var appearanceId = ++_appearanceId;
         var gpsPermission = await Permissions.CheckStatusAsync<Permissions.LocationAlways>();
+        if (appearanceId != _appearanceId)
+        {
+            return;
+        }
         _previousPermission = gpsPermission;
         
         // Waits for the status to differ from the one seen on appearing, and also while the app is
         // backgrounded. The user changes the setting in system Settings, so the result is only
         // acted on after the app returns.
-        while (gpsPermission == _previousPermission || App.AppInBackground)
+        while ((gpsPermission == _previousPermission || App.AppInBackground) && appearanceId == _appearanceId)
         {
             await Task.Delay(500);
 
@@ -33,6 +39,11 @@ public partial class CheckPermissionsPage : ContentPage
             {
                 gpsPermission = await Permissions.CheckStatusAsync<Permissions.LocationAlways>();
             }
+        }
+
+        if (appearanceId != _appearanceId)
+        {
+            return;
         }
 
         if (gpsPermission == PermissionStatus.Granted)
@@ -49,6 +60,7 @@ public partial class CheckPermissionsPage : ContentPage
     {
         // Resets the baseline for the next appearance.
         _previousPermission = PermissionStatus.Unknown;
+        _appearanceId++;
         base.OnDisappearing();
     }
 

@@ -62,11 +62,11 @@ public class SetupAndLoginTests
 		phone.Shows("Background GPS Tracking Declaration");
 		phone.Answer("Accept");
 		phone.Shows("Please ensure you have selected");
-		// Leaving the page ends its wait for the permission: still refused, the driver is logged out.
+		// Cancel ends the page's wait for the permission and goes back, with no forced logout.
 		phone.Tap("button Cancel");
-		phone.Shows("Forced Logout");
-		phone.Answer("OK");
 		phone.Shows("== Driver Login ==");
+		Thread.Sleep(1000); // the page polls the permission every half second
+		Assert.DoesNotContain("Forced Logout", phone.Device.Screen());
 	}
 
 	[Fact]
