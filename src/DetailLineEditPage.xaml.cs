@@ -56,7 +56,6 @@ namespace WelveRio
                 // new product on return.
                 App.FindOpenJobDetailsPage()?.UpdateTemperaturesOnDetailLines();
                 App.FindOpenJobPageModel()?.RegenerateFreightSummary(_selectedJob);
-                Database.Instance.FutileMode = !Database.Instance.FutileMode;
                 DetailLineLPNViewModel FindOpenDetailLineLPNPage = App.FindOpenDetailLineLPNPage();
                 if (FindOpenDetailLineLPNPage != null)
                 {
