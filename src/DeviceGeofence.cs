@@ -248,7 +248,7 @@ namespace WelveRio
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return GeofenceID.GetHashCode();
         }
 
         /// <summary>
