@@ -135,6 +135,7 @@ namespace WelveRio
         private async Task SendHeartBeatResponseAsync()
         {
             AcquireWakeLock();
+            var wl = _wl;
             try
             {
                 if (Database.Instance.AppStarted)
@@ -150,11 +151,16 @@ namespace WelveRio
             {
                 RestService.LogError(exception, HelperFunctions.GetCallerName());
             }
+            finally
+            {
+                if (wl != null && wl.IsHeld)
+                    wl.Release();
+            }
         }
 
         /// <summary>
         /// Takes a partial wake lock so the CPU keeps running while the heartbeat is sent. Each
-        /// call replaces _wl with a new lock, and this class never releases it.
+        /// call replaces _wl with a new lock, which is released once the heartbeat has been sent.
         /// </summary>
         private void AcquireWakeLock()
         {

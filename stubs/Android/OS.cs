@@ -76,6 +76,8 @@ namespace Android.OS
 
 			public void SetReferenceCounted(bool value) => _referenceCounted = value;
 
+			public bool IsHeld { get { lock (this) return _count > 0; } }
+
 			public void Acquire()
 			{
 				lock (this)
