@@ -222,8 +222,8 @@ namespace WelveRio
                     {
                         _barcodeSubstrings = fieldContent[1].Split('|');
                         subsCounter = 0;
-                        // Set before the fields are read, so a field that throws still leaves
-                        // FormatFound true with partial values.
+                        // Set before the fields are read; the catch below clears it again if a
+                        // field throws, though partial values may remain.
                         FormatFound = true;
                         foreach (var t in _barcodeSubstrings)
                         {
@@ -256,6 +256,7 @@ namespace WelveRio
             }
             catch (Exception ex)
             {
+                FormatFound = false;
                 RestService.LogError(ex, HelperFunctions.GetCallerName());
             }
         }
