@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using WelveRio.Resources;
 using WelveRio.ViewModels.CellViewModels;
 
@@ -8,6 +9,8 @@ namespace WelveRio;
 /// </summary>
 public partial class FreightSummaryViewCell : ViewCell
 {
+    private readonly List<View> _summaryRows = new List<View>();
+
     public FreightSummaryViewCell()
     {
         InitializeComponent();
@@ -16,6 +19,11 @@ public partial class FreightSummaryViewCell : ViewCell
     protected override void OnBindingContextChanged()
     {
         base.OnBindingContextChanged();
+        foreach (var row in _summaryRows)
+        {
+            ParentLayout.Children.Remove(row);
+        }
+        _summaryRows.Clear();
         // Only a FreightSummaryCellModel context adds rows. Any other or null context leaves just
         // the title row.
         if (BindingContext is FreightSummaryCellModel freightSummaryCellModel)
@@ -109,6 +117,7 @@ public partial class FreightSummaryViewCell : ViewCell
                 // Each row is appended after the title row, so summary lines appear in SummaryList
                 // order beneath it.
                 ParentLayout.Children.Add(stack); // Ready to add the line onto the cell
+                _summaryRows.Add(stack);
             }
         }
     }
