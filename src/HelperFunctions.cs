@@ -108,9 +108,9 @@ namespace WelveRio
             }
             catch (Exception crashesExtraException)
             {
-                // A failure while building the extras is reported with extras from a second call,
+                // A failure while building the extras is reported with only its location,
                 // and null is returned to the caller.
-                Crashes.TrackError(crashesExtraException, CrashesExtra("HelperFunctions.CrashesExtra"));
+                Crashes.TrackError(crashesExtraException, new Dictionary<string, string> { { "Where", "HelperFunctions.CrashesExtra" } });
                 return null;
             }
         }
@@ -491,10 +491,12 @@ namespace WelveRio
                                                             if (locationWhenInUsePermission != PermissionStatus.Granted)
                                                             {
                                                                 // When permission was not granted, it is requested
-                                                                // and the service is not started on this call even
-                                                                // if the user grants it now.
-                                                                await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
-                                                                return;
+                                                                // and the service is started only if the user grants it now.
+                                                                locationWhenInUsePermission = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
+                                                                if (locationWhenInUsePermission != PermissionStatus.Granted)
+                                                                {
+                                                                    return;
+                                                                }
                                                             }
 
                                                             App.StartGpsUpdaterService();
