@@ -27,13 +27,12 @@ public partial class JobNumberViewCell : ViewCell
         }
 
         // To avoid multiple registrations per app run
+        var messagesAlreadyRegistered = false;
         if (Application.Current is App app)
         {
-            // Only the first cell built in an app run passes this check. Every later cell returns
-            // here without registering for any message or creating data collect messages, so only
-            // that first cell reacts to reload, delete, overlay and loop messages.
-            if (app.messagesRegistered == true)
-                return;
+            // Every cell registers for its own messages. Only the first cell built in an app run
+            // may create the data collect messages.
+            messagesAlreadyRegistered = app.messagesRegistered == true;
             app.messagesRegistered = true;
         }
 
@@ -55,7 +54,7 @@ public partial class JobNumberViewCell : ViewCell
         // then it will be important that those messages are registered too
         if (Application.Current is not App app2)
             return;
-        if (app2.DataCollect != null)
+        if (app2.DataCollect != null && !messagesAlreadyRegistered)
         {
             // Data collect messages must also exist when this cell is created while the data
             // collect dialog is already open.
