@@ -199,7 +199,7 @@ public class MauiDevice : IDevice
 		}
 
 		builder.SetAutoCancel(true);
-		builder.SetDefaults((int)(NotificationDefaults.Sound | NotificationDefaults.Vibrate));
+		builder.SetDefaults(playSound ? (int)(NotificationDefaults.Sound | NotificationDefaults.Vibrate) : (int)NotificationDefaults.Vibrate);
 		builder.SetSmallIcon(Resource.Drawable.notification_icon_background);
 		builder.SetContentTitle(title);
 		builder.SetStyle(new NotificationCompat.BigTextStyle().BigText(message));
