@@ -78,7 +78,13 @@ namespace WelveRio.MessageQueue
 
         public void Shutdown()
         {
-            _shutdown = true;
+            lock (this)
+            {
+                if (_isRunning)
+                {
+                    _shutdown = true;
+                }
+            }
         }
 
         /// <summary>
