@@ -26,9 +26,19 @@ namespace WelveRio.Misc
                 job.AllocationType = change.AllocationType;
                 hasChanged = true;
             }
+            if (CheckSenderReceiverChanged(job.Sender, change.Sender))
+            {
+                if (job.Sender is null || change.Sender is null)
+                    job.Sender = change.Sender?.Copy();
+                hasChanged = true;
+            }
+            if (CheckSenderReceiverChanged(job.Receiver, change.Receiver))
+            {
+                if (job.Receiver is null || change.Receiver is null)
+                    job.Receiver = change.Receiver?.Copy();
+                hasChanged = true;
+            }
             // |= keeps an earlier true when a later check returns false.
-            hasChanged |= CheckSenderReceiverChanged(job.Sender, change.Sender);
-            hasChanged |= CheckSenderReceiverChanged(job.Receiver, change.Receiver);
             hasChanged |= CheckReceiverLegsChanged(job, change.ReceiverLegs);
             if (job.ReadyAt != change.ReadyAt)
             {
@@ -117,7 +127,7 @@ namespace WelveRio.Misc
                 job.SubbieCommission = change.SubbieCommission;
                 hasChanged = true;
             }
-            if (job.PODImageCaptured && job.PODImageCaptured != change.PODImageCaptured && !job.PODImageCaptured)
+            if (job.PODImageCaptured != change.PODImageCaptured)
             {
                 job.PODImageCaptured = change.PODImageCaptured;
                 hasChanged = true;
@@ -236,7 +246,12 @@ namespace WelveRio.Misc
 
                 for (int i = 0; i < job.ReceiverLegs.Count; i++)
                 {
-                    changed |= CheckSenderReceiverChanged(job.ReceiverLegs[i], changeLegs[i]);
+                    if (CheckSenderReceiverChanged(job.ReceiverLegs[i], changeLegs[i]))
+                    {
+                        if (job.ReceiverLegs[i] is null || changeLegs[i] is null)
+                            job.ReceiverLegs[i] = changeLegs[i]?.Copy();
+                        changed = true;
+                    }
                 }
 
                 return changed;
