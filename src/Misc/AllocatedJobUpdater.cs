@@ -40,10 +40,9 @@ public class AllocatedJobUpdater
             // With refresh the window starts at DateTime.MinValue, which asks for the whole job
             // list rather than only jobs changed since the last query.
             var fromDate = _lastQueryUTC;
-            // The window start is stamped before the request is sent, so a failed or null response
-            // still moves it forward and the next incremental query will not ask again for that
-            // span.
-            _lastQueryUTC = DateTime.UtcNow;
+            // The next window start is stamped before the request is sent, but is only stored once
+            // a usable response has been handled, so a failed span is asked for again.
+            var queryStartUTC = DateTime.UtcNow;
 
             var rest = RestService.Instance;
             int fleetId = Database.Instance.LoggedInFleetId;
@@ -102,6 +101,8 @@ public class AllocatedJobUpdater
                         // clear the screen shows no jobs instead of the old ones.
                         App.NotifyAllocatedJobsChanged();
                     }
+
+                    _lastQueryUTC = queryStartUTC;
                 }
             }
         }
