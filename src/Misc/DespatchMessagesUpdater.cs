@@ -80,6 +80,7 @@ public class DespatchMessagesUpdater
 
     private void UpdateReceivedMessages(DespatchMessagesList newMessages)
     {
+        int msgsAlreadyRequiringAcknowledgement = _db.MessagesRequiringAcknowledgementCount;
         _db.AddDriverMessages(newMessages);
         // Send an 'RCVD' message for any new messages.
         var list = newMessages.Where(m => !string.IsNullOrWhiteSpace(m.From) && !m.RcvdAt.HasValue).ToList();
@@ -87,7 +88,7 @@ public class DespatchMessagesUpdater
         // empty list.
         if (list.Count > 0) RestService.EnqueueDespatchMessagesReceivedMessage(list);
 
-        int msgsRequiringAcknowledgement = _db.MessagesRequiringAcknowledgementCount;
+        int msgsRequiringAcknowledgement = _db.MessagesRequiringAcknowledgementCount - msgsAlreadyRequiringAcknowledgement;
         if (msgsRequiringAcknowledgement > 0)
         {
             try
