@@ -11,6 +11,7 @@ public class DisplayQueue
     private readonly SemaphoreSlim _continue = new(0, 1);
 
     private bool _isRunning;
+    private int _generation;
 
     private bool _isPaused;
     public bool IsPaused
@@ -119,24 +120,46 @@ public class DisplayQueue
         {
             // Run the queue processor in a background thread.
             _isRunning = true;
+            _generation++;
             _ = Task.Run(ProcessQueueAsync);
         }
     }
 
     private async Task ProcessQueueAsync()
     {
+        int generation;
+        lock (this)
+        {
+            generation = _generation;
+        }
         while (_isRunning)
         {
-			if(_queue.Count == 0 || _isPaused)
-			{
-                break;
-			}
-			var page = _queue.Peek();
+            ContentPage page;
+            lock (this)
+            {
+                if (!_isRunning || generation != _generation || _queue.Count == 0 || _isPaused)
+                {
+                    break;
+                }
+                page = _queue.Peek();
+            }
 			await Application.Current.Dispatcher.DispatchAsync(async () => await DisplayPageAsync(page));
-            _queue.Dequeue();
+            lock (this)
+            {
+                if (generation == _generation && _queue.Count > 0 && _queue.Peek() == page)
+                {
+                    _queue.Dequeue();
+                }
+            }
 		}
-        _isRunning = false;
-        _isPaused = false;
+        lock (this)
+        {
+            if (generation == _generation)
+            {
+                _isRunning = false;
+                if (_queue.Count == 0) _isPaused = false;
+            }
+        }
     }
 
     private async Task DisplayPageAsync(ContentPage page)
