@@ -580,7 +580,7 @@ public partial class JobActionController
                     .Count(lpn => { var consignmentID = consignmentDetailLineIds[lpn.ConsignmentDetailLineId]; return Database.MemStore_ProductReadings.Any(pr =>
                         pr.ConsignmentID == consignmentID
                         && pr.Barcode.Equals(lpn.LpnBarcode, StringComparison.OrdinalIgnoreCase))
-                    || SelectedAllocatedJobs.Any(j => j.ConsignmentID == consignmentID && j.RequestedProductReadings.Any(pr => pr.ConsignmentID == consignmentID
+                    || SelectedAllocatedJobs.Any(j => j.ConsignmentID == consignmentID && j.RequestedProductReadings != null && j.RequestedProductReadings.Any(pr => pr.ConsignmentID == consignmentID
                         && pr.Barcode.Equals(lpn.LpnBarcode, StringComparison.OrdinalIgnoreCase)));
                     }));
 
