@@ -885,7 +885,7 @@ public class DataAccess
                     _dbConn.Table<DBLinehaulJobPickupDelivery>(),
                     lhj => lhj.ManifestId,
                     pud => pud.ManifestId,
-                    (lhj, puds) => { lhj.PickupDeliveries = puds; return lhj; }).AsEnumerable();
+                    (lhj, puds) => { lhj.PickupDeliveries = puds; return lhj; }).ToList();
             }
         }
         catch (Exception ex)
