@@ -53,7 +53,12 @@ public class GpsForegroundUpdaterService : Service
         if (_isStarted)
         {
             await App.SendGPSUpdateAsync().ConfigureAwait(false);
-            _handler!.PostDelayed(_runnable!, _millisecondsBetweenGpsUpdates);
+            var handler = _handler;
+            var runnable = _runnable;
+            if (_isStarted && handler != null && runnable != null)
+            {
+                handler.PostDelayed(runnable, _millisecondsBetweenGpsUpdates);
+            }
         }
     }
     
