@@ -1,3 +1,4 @@
+using System.Globalization;
 using VELVATRO.DTO;
 
 namespace WelveRio.ViewModels
@@ -45,10 +46,10 @@ namespace WelveRio.ViewModels
             try
             {
                 var minTempStr = !string.IsNullOrWhiteSpace(MinTemp) ? MPSelectorDisplay1 + MinTemp : "";
-                decimal minTemp = !string.IsNullOrWhiteSpace(minTempStr) ? decimal.Parse(minTempStr) : decimal.Zero;
+                decimal minTemp = !string.IsNullOrWhiteSpace(minTempStr) ? decimal.Parse(minTempStr, CultureInfo.InvariantCulture) : decimal.Zero;
 
                 var maxTempStr = !string.IsNullOrWhiteSpace(MaxTemp) ? MPSelectorDisplay2 + MaxTemp : "";
-                decimal maxTemp = !string.IsNullOrWhiteSpace(maxTempStr) ? decimal.Parse(maxTempStr) : decimal.Zero;
+                decimal maxTemp = !string.IsNullOrWhiteSpace(maxTempStr) ? decimal.Parse(maxTempStr, CultureInfo.InvariantCulture) : decimal.Zero;
 
                 foreach (var cellModel in Database.Instance.SelectedJobDetailLines.Where(f => f.Selected))
                 {
