@@ -1,6 +1,7 @@
 using WelveRio.Misc;
 using VELVATRO.DTO;
 using System.ComponentModel;
+using System.Globalization;
 using System.Windows.Input;
 
 namespace WelveRio.ViewModels
@@ -45,7 +46,7 @@ namespace WelveRio.ViewModels
                 // Puts the sign back in front of the digits, for example "-" + "4.5" gives "-4.5",
                 // which is parsed into -4.5.
                 var temperatureValue = MinusDisplay + TemperatureValue;
-                currentLeg.FridgeTemp = decimal.Parse(temperatureValue);
+                currentLeg.FridgeTemp = decimal.Parse(temperatureValue, CultureInfo.InvariantCulture);
 
                 // The page is popped only after the value is stored. If parsing throws, the user
                 // stays on the page and sees the error.
