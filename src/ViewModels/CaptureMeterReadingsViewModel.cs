@@ -94,9 +94,9 @@ namespace WelveRio.ViewModels
                 ID = id;
                 Code = code;
                 Description = description;
-                // "F0" rounds to a whole number for display, for example 12.6 is shown as "13".
-                // Any fraction is lost when the value is saved back.
-                ReadingValue = readingValue.ToString("F0");
+                // The full value is shown, for example 12.6 is shown as "12.6".
+                // Any fraction is kept when the value is saved back.
+                ReadingValue = readingValue.ToString();
             }
 
             public int ID { get; set; }
