@@ -391,7 +391,7 @@ namespace WelveRio.ViewModels
             var isValidLPN = !Database.Instance.CurrentAPIVersionIsLessThan(Database.APIVersion21_19)
               ? !Database.Instance.BarcodeUsedByAnyJob(barcode) &&
                 !Database.Instance.MemStore_DetailLineLPNs.Any(lpn => lpn.Barcode.Equals(barcode, StringComparison.InvariantCultureIgnoreCase))
-              : await RestService.Instance.ValidateLPNAsync(barcode).ConfigureAwait(false);
+              : await RestService.Instance.ValidateLPNAsync(barcode);
 
             if (!isValidLPN)
             {
