@@ -181,8 +181,8 @@ public class FleetSelectionPageViewModel : BaseViewModel, INotifyPropertyChanged
         }
 
         /// <summary>
-        /// Reports only UnknownHostException or calls that pass an HTTP message; any other
-        /// exception is neither tracked nor shown, and IsBusy stays set.
+        /// Reports UnknownHostException with the network state; any other exception is tracked,
+        /// with the HTTP message when one is passed, and shown, and IsBusy is cleared.
         /// </summary>
         private void HandleGeneralExceptionOnLogin(Exception ex, string httpExMessage = "")
         {
@@ -206,9 +206,10 @@ public class FleetSelectionPageViewModel : BaseViewModel, INotifyPropertyChanged
                     await Application.Current.MainPage.DisplayAlert("Login Failure", message, "OK");
                 });                
             }
-            else if (!string.IsNullOrWhiteSpace(httpExMessage))
+            else
             {
-                extra.Add("HttpMessage", httpExMessage);
+                if (!string.IsNullOrWhiteSpace(httpExMessage))
+                    extra.Add("HttpMessage", httpExMessage);
                 Crashes.TrackError(ex, extra);
                 DisplayLoginRestFailure(ex.Message);
             }
