@@ -35,9 +35,11 @@ namespace WelveRio.ViewModels
         public void UpdateTemperaturesOnDetailLines()
         {
             GenerateJobDetailLines();
-            // ResetSelectedLines also flips FutileMode, so refreshing temperatures toggles the
-            // mode as well.
-            ResetSelectedLines();
+            // Clears any selection on the rebuilt lines; FutileMode is left as it is.
+            foreach (var lineModel in JobDetailLines.Where(f => f.Selected == true))
+            {
+                lineModel.Selected = false;
+            }
         }
 
         public bool FutileButtonVisible => !Database.Instance.DisallowFutile;
