@@ -160,7 +160,7 @@ namespace WelveRio.ViewModels
                     // The dock is sent against the label's raw barcode. The grid row is then
                     // looked up by consignment and item, or by barcode for a licence plate.
                     SendDockLocationScan(dockLocation, _lastScannedFreightLabel);
-                    SetGroupedFreightLabelModel(dockLocation, _lastScannedFreightLabel.IsLPN);
+                    SetGroupedFreightLabelModel(dockLocation, !_lastScannedFreightLabel.FormatFound && (_lastScannedFreightLabel.IsLPN || db.AllowCustomLpnBarcodes));
                     ClearPage();
                     return;
                 }
