@@ -151,7 +151,7 @@ public class MyLinehaulViewModel : BaseViewModel, IMessageListener, IViewModelHa
 
             // Need to know if there is a trip underway and if so, which fleet? Possibly more than one if there's a fleet driver
             // If there are multiple, the app might have to get the driver to select which one is current.
-            db.CommenceTripLinehaulFleetId = _summaryLinehaulJobs.SingleOrDefault (lhj => lhj.HasDeparted)?.FleetId;
+            db.CommenceTripLinehaulFleetId = _summaryLinehaulJobs.FirstOrDefault (lhj => lhj.HasDeparted)?.FleetId;
 
             // Driver driver - stop GPS updater if there's no trips underway, else ensure its running
             if (db.LoggedInFleetId == 0)
