@@ -1,5 +1,6 @@
 using WelveRio.Misc;
 using System.ComponentModel;
+using System.Globalization;
 using System.Windows.Input;
 
 namespace WelveRio.ViewModels
@@ -49,7 +50,7 @@ namespace WelveRio.ViewModels
                 // then throws for anything that is left unparseable, and that error is only
                 // reported to crash tracking.
                 OdometerReading = App.ValidOdometerReadings().Replace(OdometerReading, "");
-                var odometerValue = Double.Parse(OdometerReading);
+                var odometerValue = Double.Parse(OdometerReading, CultureInfo.InvariantCulture);
 
                 switch (_workflowType)
                 {

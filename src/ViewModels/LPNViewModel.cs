@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -242,13 +243,13 @@ public class LPNViewModel : BaseViewModel, INotifyPropertyChanged
                 
             // An empty entry becomes 0, so a reading with only one value still stores zero for the
             // other.
-            var ToTempValue = !string.IsNullOrWhiteSpace(templuesToAdd) ? decimal.Parse(templuesToAdd) : 0;
+            var ToTempValue = !string.IsNullOrWhiteSpace(templuesToAdd) ? decimal.Parse(templuesToAdd, CultureInfo.InvariantCulture) : 0;
             
             var templuesToAdd2 = !string.IsNullOrWhiteSpace(MaxTemp)
                 ? MPSelectorDisplay2 + MaxTemp
                 : "";
             
-            var FromTempValue = !string.IsNullOrWhiteSpace(templuesToAdd2) ? decimal.Parse(templuesToAdd2) : 0;
+            var FromTempValue = !string.IsNullOrWhiteSpace(templuesToAdd2) ? decimal.Parse(templuesToAdd2, CultureInfo.InvariantCulture) : 0;
             
             var pr = new DTProductReading
             {
