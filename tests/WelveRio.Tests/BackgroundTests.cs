@@ -121,6 +121,19 @@ public class BackgroundTests
 	}
 
 	[Fact]
+	public async Task Job40_HeartbeatOfAnOlderServerReleasesItsWakeLock()
+	{
+		await using var phone = await Phone.StartAsync();
+		lock (phone.Server.State.Sync)
+			phone.Server.State.Server.ApiVersion = "20.15.0";
+		phone.LogInLocal();
+		phone.Device.TakeReports();
+		phone.Do("push DriverHeartbeat 0");
+		Assert.Equal(["Wake lock acquired: UpdateGpsPositions (Partial)", "Wake lock released: UpdateGpsPositions"],
+			phone.Device.TakeReports().Where(r => r.StartsWith("Wake lock")));
+	}
+
+	[Fact]
 	public async Task Job40_UnknownTypeOrBadPayloadIsOnlyLogged()
 	{
 		await using var phone = await Phone.StartAsync();

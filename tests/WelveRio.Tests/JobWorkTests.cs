@@ -1,3 +1,4 @@
+using System.Globalization;
 using VELVATRO.DTO;
 using Xunit;
 
@@ -191,11 +192,26 @@ public class JobWorkTests
 		phone.Tap("CN00001002");
 		phone.Tap("toolbar icon F1BF");
 		phone.Tap("Fridge Temp");
-		phone.Type("0.0", "3.5");
-		phone.Tap("image plus_unchecked.png");
+		phone.Type("0.0", "4,5");
 		phone.Tap("toolbar OK");
+		phone.Shows("Validation Error");
+		phone.Answer("OK");
+		// A phone with a comma for its decimal mark takes the same dotted text.
+		var culture = CultureInfo.DefaultThreadCurrentCulture;
+		CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+		try
+		{
+			phone.Type("0.0", "3.5");
+			phone.Tap("image plus_unchecked.png");
+			phone.Tap("toolbar OK");
+		}
+		finally
+		{
+			CultureInfo.DefaultThreadCurrentCulture = culture;
+		}
 		ArriveAndComplete(phone);
 		phone.Shows("== Meter Readings ==");
+		phone.Shows("[Reading] = \"3.5\"");
 		phone.Type("Reading", "5.2");
 		phone.Tap("button Done");
 		phone.Answer("Yes");
