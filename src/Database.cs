@@ -1370,13 +1370,13 @@ namespace WelveRio
             }
         }
 
-        public List<int> FutileReasonsDistinctIds(List<int> disctinctIds)
+        public List<int> FutileReasonsDistinctIds(List<int> distinctIds)
         {
             lock (_debtorFutileReasons)
             {
                 // This returns the requested IDs that have no cached reasons yet. Duplicates in
                 // the input stay in the output.
-                return disctinctIds.Where(f => !_debtorFutileReasons.ContainsKey(f)).ToList();
+                return distinctIds.Where(f => !_debtorFutileReasons.ContainsKey(f)).ToList();
             }
         }
 

@@ -56,13 +56,13 @@ namespace WelveRio
                 // new product on return.
                 App.FindOpenJobDetailsPage()?.UpdateTemperaturesOnDetailLines();
                 App.FindOpenJobPageModel()?.RegenerateFreightSummary(_selectedJob);
-                DetailLineLPNViewModel FindOpenDetailLineLPNPage = App.FindOpenDetailLineLPNPage();
-                if (FindOpenDetailLineLPNPage != null)
+                DetailLineLPNViewModel detailLineLpnViewModel = App.FindOpenDetailLineLPNPage();
+                if (detailLineLpnViewModel != null)
                 {
                     // Header is UNIT of GROUP (PRODUCT), upper-cased, with parts dropped when
                     // blank. For example, unit "box", group "Dairy" and product "Milk" give "BOX
                     // of DAIRY (MILK)". A blank unit falls back to "PALLET".
-                    FindOpenDetailLineLPNPage.ProductHeader = ((!String.IsNullOrWhiteSpace(FindOpenDetailLineLPNPage.Unit) ? FindOpenDetailLineLPNPage.Unit.ToUpper() : "PALLET") + ((!String.IsNullOrWhiteSpace(freightProductGroup.Name) ? " of " + freightProductGroup.Name.ToUpper() : "")) + ((!String.IsNullOrWhiteSpace(freightProduct.Name) ? " (" + freightProduct.Name.ToUpper() + ")" : "")));
+                    detailLineLpnViewModel.ProductHeader = ((!String.IsNullOrWhiteSpace(detailLineLpnViewModel.Unit) ? detailLineLpnViewModel.Unit.ToUpper() : "PALLET") + ((!String.IsNullOrWhiteSpace(freightProductGroup.Name) ? " of " + freightProductGroup.Name.ToUpper() : "")) + ((!String.IsNullOrWhiteSpace(freightProduct.Name) ? " (" + freightProduct.Name.ToUpper() + ")" : "")));
                 }
                 DetailLineFreightProduct df = new()
                 {

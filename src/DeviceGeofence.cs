@@ -220,13 +220,13 @@ namespace WelveRio
             double dlong = ToRadians(long2 - long1);
             double dlat = ToRadians(lat2 - lat1);
             // This is the haversine term, which lies between 0 and 1 for real coordinates.
-            double areDegreesOfSeparation = (
+            double haversine = (
                 (Math.Sin(dlat / 2) * Math.Sin(dlat / 2)) +
                 (Math.Cos(ToRadians(lat1)) * Math.Cos(ToRadians(lat2)) * (Math.Sin(dlong / 2) * Math.Sin(dlong / 2))
             ));
             // The central angle times the radius, times 1000, gives metres. One degree of latitude
             // along a meridian gives about 111,195 m.
-            double dist = (2 * Math.Atan2(Math.Sqrt(areDegreesOfSeparation), Math.Sqrt(1 - areDegreesOfSeparation))) * _radius * 1000;
+            double dist = (2 * Math.Atan2(Math.Sqrt(haversine), Math.Sqrt(1 - haversine))) * _radius * 1000;
             return dist;
         }
 

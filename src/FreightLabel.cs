@@ -270,7 +270,7 @@ namespace WelveRio
             return $"{subsFields[3]}{GetValueFromBarcode(int.Parse(subsFields[1]), int.Parse(subsFields[2]), Barcode, index)}{subsFields[4]}";
         }
 
-        private string GetValueFromBarcode(int startString, int stringLength, string barcodeWithoutIdentifier, int index)
+        private string GetValueFromBarcode(int startString, int stringLength, string barcode, int index)
         {
             // Start positions in the format are shifted by the length last computed for a variable
             // field.
@@ -278,9 +278,9 @@ namespace WelveRio
             // A length of 0 marks a variable-length field that takes whatever the fixed fields
             // after it leave over.
             int substringLength = stringLength == 0
-                ? GetSubstringLength(barcodeWithoutIdentifier.Length, index, stringStart)
+                ? GetSubstringLength(barcode.Length, index, stringStart)
                 : stringLength;
-            return barcodeWithoutIdentifier.Substring(stringStart, substringLength);
+            return barcode.Substring(stringStart, substringLength);
         }
 
         /// <summary>

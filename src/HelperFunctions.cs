@@ -52,7 +52,7 @@ namespace WelveRio
         }
 
         private static readonly object _messageIdLock = new object();
-        private static readonly Random _randm    = new Random();
+        private static readonly Random _random    = new Random();
         private const int              _SSCC_BARCODE_LENGTH = 20;
 
         private static LoginProcessPages _currentLoginProcessPage;
@@ -251,7 +251,7 @@ namespace WelveRio
             {
                 lock (_messageIdLock)
                 {
-                    var rnd = string.Format("{0:0000}", _randm.Next(1, 9999));
+                    var rnd = string.Format("{0:0000}", _random.Next(1, 9999));
                     var dt  = DateTime.UtcNow;
                     // At most 16 digits, well inside the long range.
                     return long.Parse(dt.ToString("yyMMddHHmmss") + rnd);

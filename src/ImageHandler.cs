@@ -21,8 +21,7 @@ public class ImageHandler : IImageHandler
 	/// <summary>
 	/// Decodes the image and scales it so that the checked side is no larger than maxDimension,
 	/// keeping the aspect ratio. It is always re-encoded as JPEG at quality 100. For example,
-	/// 3000x4000 with maxDimension 1000 becomes 1000x1333. The variable named isLandscape is true
-	/// when the height exceeds the width.
+	/// 3000x4000 with maxDimension 1000 becomes 1000x1333.
 	/// </summary>
 	public byte[] CompressImageToArray(Stream stream, int maxDimension)
 	{
@@ -41,14 +40,14 @@ public class ImageHandler : IImageHandler
 
 		newWidth = bitmap.Width;
 		newHeight = bitmap.Height;
-		bool isLandscape = newHeight > newWidth;
+		bool isPortrait = newHeight > newWidth;
 
-		if (isLandscape && (newWidth > maxDimension))
+		if (isPortrait && (newWidth > maxDimension))
 		{
 			newWidth = maxDimension;
 			newHeight = bitmap.Height * (newWidth / bitmap.Width);
 		}
-		else if (!isLandscape && (newHeight > maxDimension))
+		else if (!isPortrait && (newHeight > maxDimension))
 		{
 			newHeight = maxDimension;
 			newWidth = bitmap.Width * (newHeight / bitmap.Height);

@@ -60,8 +60,8 @@ public partial class JobPage
             }
             else if (item.CellType == JobViewTemplateSelector.JobCellType.SenderReceiver)
             {
-                var siteId = (item as SenderReceiverCellModel).SenderReceiver;
-                await App.NavigationPushAsync(new SiteContactDetailsPage(siteId));
+                var senderReceiver = (item as SenderReceiverCellModel).SenderReceiver;
+                await App.NavigationPushAsync(new SiteContactDetailsPage(senderReceiver));
             }
             JobDetailView.SelectedItem = null;
         }

@@ -19,7 +19,7 @@ namespace WelveRio;
 
 public class MainActivity : MauiAppCompatActivity
 {
-	private Task? _checkForHadwareScanner;
+	private Task? _checkForHardwareScanner;
 
 	protected override void OnCreate(Bundle? bundle)
 	{
@@ -46,16 +46,16 @@ public class MainActivity : MauiAppCompatActivity
 		Window.SetStatusBarColor(Android.Graphics.Color.Black);
 
 		// Stored so OnStart does not begin a second detection while this one is still running.
-		_checkForHadwareScanner = CheckForHardwareScannerAsync();
+		_checkForHardwareScanner = CheckForHardwareScannerAsync();
 	}
 
 	protected override void OnStart()
 	{
 		base.OnStart();
 
-		if ((_checkForHadwareScanner == null) || _checkForHadwareScanner.IsCompleted)
+		if ((_checkForHardwareScanner == null) || _checkForHardwareScanner.IsCompleted)
 		{
-			_checkForHadwareScanner = CheckForHardwareScannerAsync();
+			_checkForHardwareScanner = CheckForHardwareScannerAsync();
 		}
 	}
 

@@ -535,9 +535,9 @@ namespace WelveRio
             // The UTC and local timestamps come from a single clock read, so they describe the
             // same instant.
             DateTime sentAt = DateTime.Now;
-            string reqestUrl = string.Format(_REQUEST_CANNED_MSGS_URL, loggedInFleetId, loggedInDriverId, deviceUniqueId,
+            string requestUrl = string.Format(_REQUEST_CANNED_MSGS_URL, loggedInFleetId, loggedInDriverId, deviceUniqueId,
                 sentAt.ToUniversalTime().ToString(_DATE_FORMAT), sentAt.ToString(_DATE_FORMAT), deviceId);
-            return MakeTokenRequestAsync<CannedTextMessages>(reqestUrl, HttpMethod.Get);
+            return MakeTokenRequestAsync<CannedTextMessages>(requestUrl, HttpMethod.Get);
         }
 
         public Task<FutileReasons> RequestFutileReasonsListAsync(PUDMessageInfo msg)
@@ -945,10 +945,10 @@ namespace WelveRio
                 }
                 ids += despatchMessage.MessageId.ToString();
             }
-            string reqestUrl = string.Format(_DESPATCH_MESSAGES_RECEIVED_URL, ids);
+            string requestUrl = string.Format(_DESPATCH_MESSAGES_RECEIVED_URL, ids);
             Database db = Database.Instance;
             PUDMessageInfo pudMsg = GeneratePUDMessageBody(db.LoggedInFleetId, db.LoggedInDriverID);
-            MessageQueue.RestMessage msg = MessageQueue.RestMessage.CreateMessage(reqestUrl,
+            MessageQueue.RestMessage msg = MessageQueue.RestMessage.CreateMessage(requestUrl,
                 HelperFunctions.UniqueTimeString, Database.AuthToken, pudMsg, true, false, false);
             MessageQueue.RestMessageQueue.Instance.Enqueue(msg);
         }
@@ -1120,8 +1120,8 @@ namespace WelveRio
         {
             PUDMessageInfo pudMsg = GeneratePUDMessageBody();
             string encoded = WebUtility.UrlEncode(despMsg.Message);
-            string reqestUrl = string.Format(_SAVE_DRIVER_MSG_UR, encoded, despMsg.InReplyToId, despMsg.ConsignmentId);
-            MessageQueue.RestMessage msg = MessageQueue.RestMessage.CreateMessage(reqestUrl,
+            string requestUrl = string.Format(_SAVE_DRIVER_MSG_UR, encoded, despMsg.InReplyToId, despMsg.ConsignmentId);
+            MessageQueue.RestMessage msg = MessageQueue.RestMessage.CreateMessage(requestUrl,
                 HelperFunctions.UniqueTimeString, Database.AuthToken, pudMsg, true, false, false);
             MessageQueue.RestMessageQueue.Instance.Enqueue(msg);
         }

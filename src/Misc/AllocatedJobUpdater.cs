@@ -289,17 +289,17 @@ public class AllocatedJobUpdater
 
     private void RequestDebtorFutileReasons(List<AllocatedJob> allocatedJobs)
     {
-        var disctinctIds = allocatedJobs.Select(f => f.DebtorId).Distinct().ToList();
+        var distinctIds = allocatedJobs.Select(f => f.DebtorId).Distinct().ToList();
 
-        string allocatedDebtorIds = string.Join(",", disctinctIds);
+        string allocatedDebtorIds = string.Join(",", distinctIds);
         // Keeps only debtor IDs chosen by the database call, so debtors whose reasons are already
         // stored are not fetched again.
-        disctinctIds = _db.FutileReasonsDistinctIds(disctinctIds);
-        string newDebtorIds = string.Join(",", disctinctIds);
+        distinctIds = _db.FutileReasonsDistinctIds(distinctIds);
+        string newDebtorIds = string.Join(",", distinctIds);
         RestService.LogInformation($"REQUEST DEBTOR FUTILE REASONS - AllocatedDebtorIds:[{allocatedDebtorIds}] - NewDebtorIds:[{newDebtorIds}]");
 
         //Skip this if ids match those already stored
-        if (disctinctIds.Count > 0)
+        if (distinctIds.Count > 0)
         {
             Task.Run(async () =>
             {
@@ -308,7 +308,7 @@ public class AllocatedJobUpdater
                     // Runs in the background after a short delay, so the caller does not wait for
                     // the reasons and any error is only logged.
                     await Task.Delay(100);
-                    var debtorList = await RestService.Instance.RequestDebtorFutileReasonsAsync(disctinctIds).ConfigureAwait(false);
+                    var debtorList = await RestService.Instance.RequestDebtorFutileReasonsAsync(distinctIds).ConfigureAwait(false);
                     if (debtorList is not null)
                     {
                         foreach (var debtor in debtorList)
@@ -316,7 +316,7 @@ public class AllocatedJobUpdater
                             AddDebtorFutileReasons(debtor);
                         }
 
-                        foreach (var requestedId in disctinctIds)
+                        foreach (var requestedId in distinctIds)
                         {
                             // A requested debtor missing from the reply is stored with an empty
                             // list so it is not requested on every later update.

@@ -1237,9 +1237,9 @@ public partial class JobActionController
         {
             // Returns null when the leg is known but the set is not, and an empty dictionary when
             // the leg is unknown.
-            requirementsForTrip.TryGetValue(currentSet, out var requirmentsForSet);
+            requirementsForTrip.TryGetValue(currentSet, out var requirementsForSet);
 
-            return requirmentsForSet;
+            return requirementsForSet;
         }
         else
         {

@@ -54,7 +54,7 @@ internal static class LinehaulHelperFunctions
     /// Number of pages on the navigation stack when commencing began, used to pop back to that
     /// point afterwards.
     /// </summary>
-    private static int _originalNavigtationStackCount;
+    private static int _originalNavigationStackCount;
     #endregion
 
     #region Public static properties
@@ -224,7 +224,7 @@ internal static class LinehaulHelperFunctions
             _linehaulJob = linehaulJob;
 
             //Note the current nav stack count, so if validations stop the process, we can come back to this exact point if required
-            _originalNavigtationStackCount = App.GetNavigationStackCount();
+            _originalNavigationStackCount = App.GetNavigationStackCount();
 
             await ShowNextCommenceTripPageAsync();
         }
@@ -376,7 +376,7 @@ internal static class LinehaulHelperFunctions
                     }
 
                     //Do we need to pop back (more than a couple of entry pages were shown)?
-                    int popPagesCount = App.GetNavigationStackCount() - _originalNavigtationStackCount;
+                    int popPagesCount = App.GetNavigationStackCount() - _originalNavigationStackCount;
                     // If the difference covers the whole stack, pop to root instead.
                     if (popToRoot || popPagesCount >= App.GetNavigationStackCount())
                     {
@@ -393,7 +393,7 @@ internal static class LinehaulHelperFunctions
 
                     //Clean up
                     _linehaulJob = null;
-                    _originalNavigtationStackCount = 0;
+                    _originalNavigationStackCount = 0;
                     exitWhile = true;
                     break;
                 // Reached only if the step goes past ConfirmTrip.

@@ -29,14 +29,14 @@ namespace WelveRio.ViewModels
                 // ... and use it to generate and display a grouped readings
                 _selectedJobs.ForEach(job =>
                 {
-                    var groupedFreightLabelModel = new GroupedMeterReadingModel(job.JobNo);
+                    var groupedMeterReadingModel = new GroupedMeterReadingModel(job.JobNo);
 
                     job.RequestedProductReadings?.ForEach(meterReading =>
                     {
-                        groupedFreightLabelModel.Add(new MeterReadingModel(meterReading.ProductReadingId, meterReading.Code, meterReading.Description, meterReading.Value));
+                        groupedMeterReadingModel.Add(new MeterReadingModel(meterReading.ProductReadingId, meterReading.Code, meterReading.Description, meterReading.Value));
                     });
 
-                    GroupedMeterReadings.Add(groupedFreightLabelModel);
+                    GroupedMeterReadings.Add(groupedMeterReadingModel);
                 });
             }
             catch (Exception ex)

@@ -173,13 +173,13 @@ namespace WelveRio.ViewModels
                     
                     string weightFormat;
                     string weightSuffix;
-                    int weightMultipler;
+                    int weightMultiplier;
 
                     if (!inKgs)
                     {
                         weightFormat = _TONNES_FORMAT;
                         weightSuffix = _TONNES_SUFFIX;
-                        weightMultipler = 1;
+                        weightMultiplier = 1;
                     }
                     else
                     {
@@ -187,16 +187,16 @@ namespace WelveRio.ViewModels
                         weightSuffix = _KGS_SUFFIX;
                         // Example: 1.2345 t shows as "1.23t", or in kilograms 1.2345 × 1000 =
                         // 1234.5, shown as "1234kgs" or "1235kgs" by F0 rounding.
-                        weightMultipler = 1000;
+                        weightMultiplier = 1000;
                     }
 
                     model.WeightLabel = $"Weight:";
-                    model.WeightValue = (line.Weight * weightMultipler).ToString(weightFormat) + weightSuffix;
+                    model.WeightValue = (line.Weight * weightMultiplier).ToString(weightFormat) + weightSuffix;
                     //Containers with a tare weight show the weight as gross weight along with the tare weight
                     if (job.ContainerInfo?.TareWeightTonnes != null)
                     {
                         model.WeightLabel = $"Gross Weight:";
-                        model.TareWeightValue = (job.ContainerInfo.TareWeightTonnes.Value * weightMultipler).ToString(weightFormat) + weightSuffix;
+                        model.TareWeightValue = (job.ContainerInfo.TareWeightTonnes.Value * weightMultiplier).ToString(weightFormat) + weightSuffix;
                     }
 
                     model.DimensionsValue = line.LWD;

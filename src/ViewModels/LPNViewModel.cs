@@ -237,19 +237,19 @@ public class LPNViewModel : BaseViewModel, INotifyPropertyChanged
 
             // The sign toggle's text is prefixed to the entry, so a selected toggle with "4" gives
             // "-4" and an unselected one gives "+4".
-            var templuesToAdd = !string.IsNullOrWhiteSpace( MinTemp)
+            var minTempStr = !string.IsNullOrWhiteSpace( MinTemp)
                 ? MPSelectorDisplay1 + MinTemp
                 : "";
                 
             // An empty entry becomes 0, so a reading with only one value still stores zero for the
             // other.
-            var ToTempValue = !string.IsNullOrWhiteSpace(templuesToAdd) ? decimal.Parse(templuesToAdd, CultureInfo.InvariantCulture) : 0;
+            var ToTempValue = !string.IsNullOrWhiteSpace(minTempStr) ? decimal.Parse(minTempStr, CultureInfo.InvariantCulture) : 0;
             
-            var templuesToAdd2 = !string.IsNullOrWhiteSpace(MaxTemp)
+            var maxTempStr = !string.IsNullOrWhiteSpace(MaxTemp)
                 ? MPSelectorDisplay2 + MaxTemp
                 : "";
             
-            var FromTempValue = !string.IsNullOrWhiteSpace(templuesToAdd2) ? decimal.Parse(templuesToAdd2, CultureInfo.InvariantCulture) : 0;
+            var FromTempValue = !string.IsNullOrWhiteSpace(maxTempStr) ? decimal.Parse(maxTempStr, CultureInfo.InvariantCulture) : 0;
             
             var pr = new DTProductReading
             {

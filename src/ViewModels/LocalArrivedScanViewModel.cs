@@ -300,12 +300,12 @@ namespace WelveRio.ViewModels
 
         #region Commands
 
-        private ICommand _clearDetailLineCommand;
+        private ICommand _clearClickCommand;
         public ICommand ClearClickCommand
         {
             get
             {
-                return _clearDetailLineCommand ??= new Command(
+                return _clearClickCommand ??= new Command(
                     () => ClearPage(true, true, true)
                 );
             }
