@@ -36,19 +36,19 @@ public class CheckBox : StackLayout
     public ICommand Command
     {
       get => (ICommand) base.GetValue(CheckBox.CommandProperty);
-      set => base.SetValue(CheckBox.CommandProperty, (object) value);
+      set => base.SetValue(CheckBox.CommandProperty, value);
     }
 
     public bool? Checked
     {
       get => (bool?) base.GetValue(CheckBox.CheckedProperty);
-      set => base.SetValue(CheckBox.CheckedProperty, (object) value);
+      set => base.SetValue(CheckBox.CheckedProperty, value);
     }
 
     public string Text
     {
       get => (string) base.GetValue(CheckBox.TextProperty);
-      set => base.SetValue(CheckBox.TextProperty, (object) value);
+      set => base.SetValue(CheckBox.TextProperty, value);
     }
 
     public enum CheckBoxType : byte
@@ -72,14 +72,14 @@ public class CheckBox : StackLayout
       this._image = image;
       TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
       tapGestureRecognizer.Tapped += new EventHandler<TappedEventArgs>(this.TapGesture_Tapped);
-      this._image.GestureRecognizers.Add((IGestureRecognizer) tapGestureRecognizer);
-      this.Children.Add((IView) this._image);
+      this._image.GestureRecognizers.Add(tapGestureRecognizer);
+      this.Children.Add(this._image);
       Label label = new Label();
       label.VerticalOptions = LayoutOptions.Center;
       this._label = label;
       // One recognizer serves both image and label, so tapping the text also toggles.
-      this._label.GestureRecognizers.Add((IGestureRecognizer) tapGestureRecognizer);
-      this.Children.Add((IView) this._label);
+      this._label.GestureRecognizers.Add(tapGestureRecognizer);
+      this.Children.Add(this._label);
     }
 
     private void TapGesture_Tapped(object sender, EventArgs e)
@@ -96,8 +96,8 @@ public class CheckBox : StackLayout
 
     private void SetImageSources()
     {
-      this._checkedImage = ImageSource.FromFile(this.Type == CheckBox.CheckBoxType.PlusMinus ? "minus_checked.png" : "checkbox_checked.png");
-      this._uncheckedImage = ImageSource.FromFile(this.Type == CheckBox.CheckBoxType.PlusMinus ? "plus_unchecked.png" : "checkbox_unchecked.png");
+      this._checkedImage = ImageSource.FromFile(this.Type == CheckBox.CheckBoxType.PlusMinus ? _MINUS_IMAGE : _CHECKED_IMAGE);
+      this._uncheckedImage = ImageSource.FromFile(this.Type == CheckBox.CheckBoxType.PlusMinus ? _PLUS_IMAGE : _UNCHECKED_IMAGE);
       // The constructor calls this before _image exists, so only the sources are set then; later
       // Type changes also refresh the shown image.
       if (this._image == null)
@@ -119,12 +119,12 @@ public class CheckBox : StackLayout
       Image image = checkBox._image;
       ImageSource source = !isChecked ? checkBox._uncheckedImage : checkBox._checkedImage;
       image.Source = source;
-      checkBox.CheckedChanged?.Invoke((object) checkBox, EventArgs.Empty);
+      checkBox.CheckedChanged?.Invoke(checkBox, EventArgs.Empty);
       ICommand command = checkBox.Command;
       if (command == null)
         return;
       // The command runs after CheckedChanged and always receives a null parameter.
-      command.Execute((object) null);
+      command.Execute(null);
     }
 
     private static void TextValueChanged(
