@@ -215,10 +215,10 @@ namespace WelveRio
                 AllocationType.Delivery or AllocationType.DeliveryFromDepot => $"del_flat_{AppResources.IconThemeSuffix}.png",
                 AllocationType.JobToInterstateDepotDelivery                        => $"interstate_job_del_{AppResources.IconThemeSuffix}.png",
                 AllocationType.JobToDepotDelivery                           => $"xdock_job_del_{AppResources.IconThemeSuffix}.png",
-                AllocationType.DirectJob when job.CompletionStatus < 21     => "direct_pup_flat.png",
-                AllocationType.DirectJob when job.CompletionStatus >= 21    => $"direct_del_flat_{AppResources.IconThemeSuffix}.png",
-                AllocationType.JobDueForDelivery when job.CompletionStatus < 21 => "direct_job_pup.png",
-                AllocationType.JobDueForDelivery when job.CompletionStatus >= 21 => $"direct_job_del_{AppResources.IconThemeSuffix}.png",
+                AllocationType.DirectJob when job.CompletionStatus < (int)UpdateStatusType.PickedUpThisVehicle     => "direct_pup_flat.png",
+                AllocationType.DirectJob when job.CompletionStatus >= (int)UpdateStatusType.PickedUpThisVehicle    => $"direct_del_flat_{AppResources.IconThemeSuffix}.png",
+                AllocationType.JobDueForDelivery when job.CompletionStatus < (int)UpdateStatusType.PickedUpThisVehicle => "direct_job_pup.png",
+                AllocationType.JobDueForDelivery when job.CompletionStatus >= (int)UpdateStatusType.PickedUpThisVehicle => $"direct_job_del_{AppResources.IconThemeSuffix}.png",
                 _                                                        => string.Empty
             };
         }
@@ -434,7 +434,6 @@ namespace WelveRio
             
             var hasLoggedInFleet = !string.IsNullOrEmpty(Database.Instance.LoggedInFleetCode);
 
-            // Task 104794 need to clear the pending drive events just in case
             var pendingMessageCount = WelveRio.MessageQueue.RestMessageQueue.Instance.PendingMessageCount;
             // Pending queued messages from before this login are logged and the queue is run with
             // them right away.
@@ -1084,7 +1083,7 @@ namespace WelveRio
                     var consignmentNo = UpdateScanLPNMessage(resultJob, scannedBarcode);
                     // Scans matched by LPN always carry empty remaining-items text, unlike
                     // label-parsed scans below.
-                    var remainingItems = string.Empty; // <---- do not change, OBDERO-59287
+                    var remainingItems = string.Empty;
 
                     AddBarcodeToGroups(listOfBarcodes, scannedBarcode, consignmentNo, remainingItems);
                 }
