@@ -32,7 +32,7 @@ public partial class JobPage
         }
         
         //Special case for palletless client - even though it looks like a delivery its a pickup
-        if (job.PickupOrDelivery == AllocationType.Delivery && job.AllocationType == WorkingType.Palletless && job.CompletionStatus < 21)
+        if (job.PickupOrDelivery == AllocationType.Delivery && job.AllocationType == WorkingType.Palletless && job.CompletionStatus < (int)UpdateStatusType.PickedUpThisVehicle)
         {
             ToolbarItems.Clear();
             JobNotifyButton.IsVisible = false;

@@ -139,8 +139,8 @@ public class PlatformService : IServices
 		try
 		{
 			_startGPSForegroundService = new Intent(AndroidApplication.Context, typeof(GpsForegroundUpdaterService))
-				.SetAction("au.com.obdero.droid.WelveRio.action.START_SERVICE")
-				.PutExtra("GpsUpdateFrequencyMinutes", Database.Instance.GpsUpdateFrequencyMinutes);
+				.SetAction(GpsForegroundUpdaterService.ACTION_START_SERVICE)
+				.PutExtra(GpsForegroundUpdaterService.GPS_UPDATE_FREQUENCY_MINUTES, Database.Instance.GpsUpdateFrequencyMinutes);
 
 			_stopGPSForegroundService = new Intent(AndroidApplication.Context, typeof(GpsForegroundUpdaterService));
 		}

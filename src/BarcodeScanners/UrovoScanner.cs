@@ -144,10 +144,10 @@ namespace WelveRio.BarcodeScanners
             switch (outputMode)
             {
                 case OutputMode.Intent:
-                    _propertyIds[70000] = 0;
+                    _propertyIds[70000] = (int)OutputMode.Intent;
                     break;
                 case OutputMode.Keyboard:
-                    _propertyIds[70000] = 1;
+                    _propertyIds[70000] = (int)OutputMode.Keyboard;
                     break;
             }
             // The beep is forced on whichever output mode is chosen.

@@ -72,7 +72,7 @@ namespace WelveRio.ViewModels
                 if (Clipboard.HasText)
                 {
                     var clipboardText = await Clipboard.GetTextAsync();
-                    if (clipboardText?.StartsWith("welverio://setup/", StringComparison.OrdinalIgnoreCase) == true)
+                    if (clipboardText?.StartsWith(App.SETUP_URL, StringComparison.OrdinalIgnoreCase) == true)
                     {
                         setupSucceeded = await SetupFromURLAsync(clipboardText);
                         // Clear clipboard after the setup attempt
