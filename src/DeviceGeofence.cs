@@ -226,8 +226,7 @@ namespace WelveRio
             ));
             // The central angle times the radius, times 1000, gives metres. One degree of latitude
             // along a meridian gives about 111,195 m.
-            double dist = (2 * Math.Atan2(Math.Sqrt(haversine), Math.Sqrt(1 - haversine))) * _radius * 1000;
-            return dist;
+            return (2 * Math.Atan2(Math.Sqrt(haversine), Math.Sqrt(1 - haversine))) * _radius * 1000;
         }
 
         private static double ToRadians(double x)

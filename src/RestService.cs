@@ -649,8 +649,7 @@ namespace WelveRio
         {
             string url = string.Format(_VALIDATE_LPN_URL, lpnNo);
             string content = JsonConvert.SerializeObject(GeneratePUDMessageBody());
-            bool validate = !(await MakeTokenRequestAsync<bool>(url, HttpMethod.Put, content).ConfigureAwait(false));
-            return validate;
+            return !(await MakeTokenRequestAsync<bool>(url, HttpMethod.Put, content).ConfigureAwait(false));
         }
 
         /// <summary>
@@ -733,8 +732,7 @@ namespace WelveRio
 
             if (response.IsSuccessStatusCode)
             {
-                FSBarcodeFormats formats = await DeserialiseResponseAsync<FSBarcodeFormats>(response).ConfigureAwait(false);
-                return formats;
+                return await DeserialiseResponseAsync<FSBarcodeFormats>(response).ConfigureAwait(false);
             }
             return null;
         }
@@ -1218,7 +1216,7 @@ namespace WelveRio
         {
             Database db = Database.Instance;
             var now = DateTime.Now;
-            SmartSCAN.SSMessageInfo data = new SmartSCAN.SSMessageInfo
+            return new SmartSCAN.SSMessageInfo
             {
                 uniqueId = db.DeviceUniqueId,
                 entityId = db.EntityID ?? -1,
@@ -1228,7 +1226,6 @@ namespace WelveRio
                 SentAt = new DateTime(now.Ticks, DateTimeKind.Unspecified),
                 SentAtUTC = now.ToUniversalTime()
             };
-            return data;
         }
 
         /// <summary>
@@ -1494,8 +1491,7 @@ namespace WelveRio
 
             if (response.IsSuccessStatusCode)
             {
-                BranchGeofences geofences = await DeserialiseResponseAsync<BranchGeofences>(response).ConfigureAwait(false);
-                return geofences;
+                return await DeserialiseResponseAsync<BranchGeofences>(response).ConfigureAwait(false);
             }
             return null;
         }

@@ -13,12 +13,11 @@ public class UIPhotoTemplateSelector : DataTemplateSelector
 	/// </summary>
 	protected override DataTemplate? OnSelectTemplate(object item, BindableObject container)
 	{
-		DataTemplate? template = item switch
+		return item switch
 		{
 			UINewPhoto _ => NewPhotoTemplate,
 			UIPhoto _ => UIPhotoTemplate,
 			_ => throw new ArgumentException("Invalid type", nameof(item))
 		};
-		return template;
 	}
 }

@@ -164,9 +164,7 @@ public class GpsForegroundUpdaterService : Service
         // Immutable is required for pending intents on recent Android versions. UpdateCurrent
         // refreshes the extras of an existing intent with request code 0.
         const PendingIntentFlags intentFlags = PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent;
-        var pendingIntent = PendingIntent.GetActivity(this, 0, notificationIntent, intentFlags);
-
-        return pendingIntent;
+        return PendingIntent.GetActivity(this, 0, notificationIntent, intentFlags);
     }
 }
 
