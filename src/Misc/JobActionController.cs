@@ -298,7 +298,7 @@ public partial class JobActionController
 
                 // A delivery futile that has a return option keeps the job and adds a return leg.
                 // Every other futile removes the job locally.
-                if (!isPickup && reason.ReturnOption != 0)
+                if (!isPickup && reason.ReturnOption != (int)FutileReason.ReturnOptions.NoReturn)
                 {
                     if (selectedJob.ReceiverLegs == null)
                         selectedJob.ReceiverLegs = new List<JobSenderReceiver>();
@@ -306,7 +306,7 @@ public partial class JobActionController
                     JobSenderReceiver returnLeg = null;
 
                     // Return to Sender
-                    if (reason.ReturnOption == 1)
+                    if (reason.ReturnOption == (int)FutileReason.ReturnOptions.ReturnToSender)
                         returnLeg = selectedJob.Sender.Copy();
                     // Return to Depot
                     else

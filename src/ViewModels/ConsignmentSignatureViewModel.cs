@@ -35,9 +35,9 @@ namespace WelveRio.ViewModels
                 HelperFunctions.CurrentLegAndType(job, out JobSenderReceiver currentLeg, out _);
 
                 // Pick the lines to sign for according to the leg's ReturnOption
-                var jobsToSign = currentLeg.ReturnOption == 0
+                var jobsToSign = currentLeg.ReturnOption == FutileReason.ReturnOptions.NoReturn
                     ? job.JobDetailLines.Where(f => f.deliveryCodeId == null).ToList()
-                    : job.JobDetailLines.Where(f => f.ReturnOption != 0).ToList();
+                    : job.JobDetailLines.Where(f => f.ReturnOption != FutileReason.ReturnOptions.NoReturn).ToList();
 
                 ItemDetailsList.Add($"CN: {job.ConsignmentNo} - SR: {job.SenderRef}");
 
