@@ -36,10 +36,7 @@ namespace WelveRio.ViewModels
         {
             GenerateJobDetailLines();
             // Clears any selection on the rebuilt lines; FutileMode is left as it is.
-            foreach (var lineModel in JobDetailLines.Where(f => f.Selected == true))
-            {
-                lineModel.Selected = false;
-            }
+            DeselectLines();
         }
 
         public bool FutileButtonVisible => !Database.Instance.DisallowFutile;
@@ -65,13 +62,18 @@ namespace WelveRio.ViewModels
 
         private void ResetSelectedLines()
         {
+            DeselectLines();
+            // Toggling here means one command both enters and leaves futile mode, clearing any
+            // selection each time.
+            FutileMode = !FutileMode;
+        }
+
+        private void DeselectLines()
+        {
             foreach (var lineModel in JobDetailLines.Where(f => f.Selected == true))
             {
                 lineModel.Selected = false;
             }
-            // Toggling here means one command both enters and leaves futile mode, clearing any
-            // selection each time.
-            FutileMode = !FutileMode;
         }
 
         public ICommand FutileButtonCommand
