@@ -26,19 +26,11 @@ namespace WelveRio.Misc
                 job.AllocationType = change.AllocationType;
                 hasChanged = true;
             }
-            if (CheckSenderReceiverChanged(job.Sender, change.Sender))
-            {
-                if (job.Sender is null || change.Sender is null)
-                    job.Sender = change.Sender?.Copy();
-                hasChanged = true;
-            }
-            if (CheckSenderReceiverChanged(job.Receiver, change.Receiver))
-            {
-                if (job.Receiver is null || change.Receiver is null)
-                    job.Receiver = change.Receiver?.Copy();
-                hasChanged = true;
-            }
             // |= keeps an earlier true when a later check returns false.
+            hasChanged |= CheckSenderReceiverChanged(job.Sender, change.Sender, out var sender);
+            job.Sender = sender;
+            hasChanged |= CheckSenderReceiverChanged(job.Receiver, change.Receiver, out var receiver);
+            job.Receiver = receiver;
             hasChanged |= CheckReceiverLegsChanged(job, change.ReceiverLegs);
             if (job.ReadyAt != change.ReadyAt)
             {
@@ -192,16 +184,21 @@ namespace WelveRio.Misc
             return changed;
         }
 
-        static bool CheckSenderReceiverChanged(JobSenderReceiver original, JobSenderReceiver change)
+        /// <summary>
+        /// merged is the leg to keep: null when change is null, a copy of change when original is
+        /// null, otherwise original with change merged into it.
+        /// </summary>
+        static bool CheckSenderReceiverChanged(JobSenderReceiver original, JobSenderReceiver change, out JobSenderReceiver merged)
         {
+            merged = original;
             if (original is not null && change is null)
             {
-                original = null;
+                merged = null;
                 return true;
             }
             if (original is null && change is not null)
             {
-                original = change.Copy();
+                merged = change.Copy();
                 return true;
             }
 
@@ -246,12 +243,8 @@ namespace WelveRio.Misc
 
                 for (int i = 0; i < job.ReceiverLegs.Count; i++)
                 {
-                    if (CheckSenderReceiverChanged(job.ReceiverLegs[i], changeLegs[i]))
-                    {
-                        if (job.ReceiverLegs[i] is null || changeLegs[i] is null)
-                            job.ReceiverLegs[i] = changeLegs[i]?.Copy();
-                        changed = true;
-                    }
+                    changed |= CheckSenderReceiverChanged(job.ReceiverLegs[i], changeLegs[i], out var leg);
+                    job.ReceiverLegs[i] = leg;
                 }
 
                 return changed;
