@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using WelveRio.Resources;
 using WelveRio.ViewModels.CellViewModels;
 
@@ -9,8 +8,6 @@ namespace WelveRio;
 /// </summary>
 public partial class FreightSummaryViewCell : ViewCell
 {
-    private readonly List<View> _summaryRows = new List<View>();
-
     public FreightSummaryViewCell()
     {
         InitializeComponent();
@@ -19,11 +16,11 @@ public partial class FreightSummaryViewCell : ViewCell
     protected override void OnBindingContextChanged()
     {
         base.OnBindingContextChanged();
-        foreach (var row in _summaryRows)
+        // Rows from an earlier binding are removed, leaving the title row.
+        while (ParentLayout.Children.Count > 1)
         {
-            ParentLayout.Children.Remove(row);
+            ParentLayout.Children.RemoveAt(1);
         }
-        _summaryRows.Clear();
         // Only a FreightSummaryCellModel context adds rows. Any other or null context leaves just
         // the title row.
         if (BindingContext is FreightSummaryCellModel freightSummaryCellModel)
@@ -117,7 +114,6 @@ public partial class FreightSummaryViewCell : ViewCell
                 // Each row is appended after the title row, so summary lines appear in SummaryList
                 // order beneath it.
                 ParentLayout.Children.Add(stack); // Ready to add the line onto the cell
-                _summaryRows.Add(stack);
             }
         }
     }
